@@ -1,0 +1,93 @@
+namespace VelveMex.GameManagement.Types
+{
+	/// <summary>
+	/// Summary description for GameProtocolMessageCode.
+	/// </summary>
+	public enum GameProtocolMessageCodes
+	{
+		// Client responses
+        PlayerJoinMatch = 1000,
+		PlayerLeaveMatch,
+		PlayerChangedStatus,
+		MatchStarted,
+		MatchFinished,
+		MatchSuspended,
+		MatchCreated,
+        CardTakenFromStack,
+        CardDiscarded,
+		DiscardSetTaken,
+		CardStackShuffled,
+		CardStackCutted,
+		CardsDistributed,
+		PozzettiMaked,
+		MatchTypeSet,
+        PlayerPositionSet,
+		PlayerTurnedFor,
+		PlayerReadyToPlay,
+		PlayerObservingMatch,
+        SetStarted,
+        SetCompleted,
+		SetTypeInitialized,
+		PozzettoTaken,
+		InvalidCredentials,
+        PlayerLeaved,
+        PlayerDataUpdated,
+        PollCompleted,
+        AbandonRequestAllowed,
+        SuspensionRequestAllowed,
+        TorneoTableAddUserEvent,
+        UpdateTorneoStats,
+
+		// Server commands
+		Shuffling = 2000,
+		DistributeCards,
+		MakePozzetti,
+		CutCardStack,
+		TakeCardFromStack,
+		DiscardCard,
+        PullDownCardSet,
+		TakeDiscardSet,
+		TakePozzetto,
+		TurnFor,
+		ComputeScore,
+		/// <summary>
+		/// Pinned to 2015, leaving a gap after ComputeScore; new commands must not land on it.
+		/// </summary>
+		CreateMatch = 2015,
+		JoinMatch,
+		LeaveMatch,
+		SetMatchType,
+		ChangePlayerStatus,
+        SetPlayerPosition,
+		ReadyToPlay,
+		ObserveMatch,
+		SetMatchSetType,
+        ReadProfile,
+        UpdateMatch,
+        UpdateMatchForObserver,
+        Substitution,
+		QueryMatchChannelInfo,
+		QueryPlayerProfiles,
+		QueryMatchInfo,
+		QueryPlayerFriendsList,
+		QueryPlayerBlackList,
+		PollRequest,
+		AbandonRequest,
+		QueryPlayerStoredMatches,
+        SuspensionRequest,
+        GetAllCardsStack,
+        GetMatchSteps,
+
+		GetPlayerProfile	= 3000,
+		GetDistributedCards,
+		GetCardFromStack,
+		GetDiscardCard,
+        GetCardSetPulledDown,
+		GetDiscardSet,
+		GetPozzetto,
+		GetMatchDetails,
+        ChatMessage,
+		TrillMessage,
+		ResponseToPoll
+	}
+}
