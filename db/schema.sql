@@ -1,0 +1,1 @@
+-- Tables the gateways read and write (MariaDB).
