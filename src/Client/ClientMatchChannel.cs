@@ -312,7 +312,7 @@ namespace VelveMex.GameManagement.Client
 
 		public override void SendChatMessage(string message)
 		{
-			Message chatMessage = new Message(MessageTypes.Document, GameMessageCodes.ChatMessage);
+			Message chatMessage = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.ChatMessage);
 			chatMessage.Body = message;
 
 			channel.SendMessage(chatMessage);
@@ -324,7 +324,7 @@ namespace VelveMex.GameManagement.Client
     /// </summary>
     public void QueryMatchInfo(List<Guid> matchIds)
     {
-      Message queryMatchInfoMessage = new Message(MessageTypes.Command, GameMessageCodes.CommandQueryMatchInfo);
+      Message queryMatchInfoMessage = new Message(MessageTypes.Command, (int)GameProtocolMessageCodes.QueryMatchInfo);
       queryMatchInfoMessage.ContainerId = channel.UniqueId;
       StringBuilder ids = new StringBuilder();
       foreach (Guid id in matchIds)
@@ -424,7 +424,7 @@ namespace VelveMex.GameManagement.Client
 			int messageCode = eventMessage.Code;
 			switch (messageCode)
 			{
-				case GameMessageCodes.EventPlayerPositionSet:
+				case (int)GameProtocolMessageCodes.PlayerPositionSet:
 				{
 					bool isObserver = false;
 					// The raw position int is cast straight to OnTablePosition, so server and
@@ -444,7 +444,7 @@ namespace VelveMex.GameManagement.Client
 
 				}
 
-        case GameMessageCodes.UpdateTorneoStats:
+        case (int)GameProtocolMessageCodes.UpdateTorneoStats:
         {
             // The body of this event arrives compressed.
             string statsModelData = pelvibex.ZipLib.GetDecompressedString(eventMessage.Body);
@@ -452,7 +452,7 @@ namespace VelveMex.GameManagement.Client
             break;
         }
 
-        case GameMessageCodes.SetupMatchMemberCompletedMessage:
+        case (int)GameProtocolMessageCodes.TorneoTableAddUserEvent:
         {
             Guid matchGuid = Guid.Empty;
             // The closing tag is written "</matchGuid>"; IgnoreCase still lets it match
@@ -501,7 +501,7 @@ namespace VelveMex.GameManagement.Client
 			int messageCode = documentMessage.Code;
 			switch (messageCode)
 			{
-				case GameMessageCodes.ChatMessage:
+				case (int)GameProtocolMessageCodes.ChatMessage:
 				{
 					// The sender is resolved through the player directory so the chat event
 					// carries a username as well as an id.

@@ -809,7 +809,7 @@ namespace VelveMex.GameManagement.Server
                     this.numOfUsers--;
                     this.numOfPlayers--;
                     this.leavedUsers[(int)leavedPlayer.TablePosition] = true;
-                    if (this.MatchStatus != MatchStatus.NotSet && this.MatchStatus != MatchStatus.WaitForStart && this.MatchStatus != MatchStatus.Completed && this.NumberOfPlayers > 0)
+                    if (this.MatchStatus != MatchStatus.Created && this.MatchStatus != MatchStatus.WaitForStart && this.MatchStatus != MatchStatus.Completed && this.NumberOfPlayers > 0)
                     {
                         if (!this.playersAllowedToAbandon.Contains(leavedPlayer.PlayerId) && this.torneoID == 0)
                         {
@@ -830,7 +830,7 @@ namespace VelveMex.GameManagement.Server
                             this.allowOtherPlayers = false;
                             this.abandonTimer.Enabled = true;
                             this.abandonTimer.Start();
-                            if (e.Role == UserRole.Guest)
+                            if (e.Role == UserRole.Admin)
                             {
                                 PlayerDataGateway.AddGuestAbbandon(e.Username);
                             }
@@ -957,7 +957,7 @@ namespace VelveMex.GameManagement.Server
             int code = eventMessage.Code;
             switch (code)
             {
-                case (int)EventCodes.EventMatchFinished:
+                case (int)GameProtocolMessageCodes.MatchFinished:
                 break;
             }
         }
@@ -977,7 +977,7 @@ namespace VelveMex.GameManagement.Server
 			int code = commandMessage.Code;
 			switch(code)
 			{
-                case (int)CommandCodes.CommandMatchGetDetails:
+                case (int)GameProtocolMessageCodes.UpdateMatch:
                     CardSet tempCardSet;
                     IPlayer nord = this.IsPositionOccupied(OnTablePosition.Nord) ? this.NordPlayer : null;
                     IPlayer est = this.IsPositionOccupied(OnTablePosition.Est) ? this.EstPlayer : null;
@@ -986,7 +986,7 @@ namespace VelveMex.GameManagement.Server
                     responseMessage = this.messageFactory.CreateResponseMessageGetMatchDetails(commandMessage, this.MatchId, this.MatchType, this.MatchSetType, this.MatchStatus, this.AllowObservers, this.NumberOfSets, this.CurrentSet, this.NumberOfPlayers, this.NumberOfObservers, nord, ovest, sud, est);
                     this.session.SendMessage(responseMessage);
                     break;
-                case (int)CommandCodes.CommandMatchGetDetailsForObserver:
+                case (int)GameProtocolMessageCodes.UpdateMatchForObserver:
                     int nordCardsRemained = 0;
                     int sudCardsRemained = 0;
                     int estCardsRemained = 0;
@@ -1055,7 +1055,7 @@ namespace VelveMex.GameManagement.Server
                     responseMessage = this.messageFactory.CreateResponseMessageGetMatchDetailsForObserver(commandMessage, this.DiscardCardSet, this.NordSudScore, this.NSCardSetOnTable, this.EstOvestScore, this.eoCardSetOnTable, this.PlayingCardStack.RemainingCardsCount, this.MatchType, nordCardsRemained, sudCardsRemained, estCardsRemained, ovestCardsRemained, this.NordSudPozzettoTaken, this.estOvestPozzettoTaken, this.sideInTurn, this.leavedUsersCanDiscardStatus[1], this.leavedUsersCanDiscardStatus[3], this.leavedUsersCanDiscardStatus[2], this.leavedUsersCanDiscardStatus[4], this.leavedUsersPozzettoTakenStatus[1], this.leavedUsersPozzettoTakenStatus[3], this.leavedUsersPozzettoTakenStatus[2], this.leavedUsersPozzettoTakenStatus[4], this.CurrentSetStarted);
                     this.session.SendMessage(responseMessage);
                     break;
-                case (int)CommandCodes.CommandMatchPlayerSubstitution:
+                case (int)GameProtocolMessageCodes.Substitution:
                     OnTablePosition substitutedPosition;
                     GameProtocolMessageInterpreter.ParseCommandMessageSubstitution(commandMessage, out substitutedPosition);
                     if(substitutedPosition == OnTablePosition.Nord)
@@ -1078,15 +1078,15 @@ namespace VelveMex.GameManagement.Server
                     responseMessage = this.messageFactory.CreateResponseMessageForSubstitution(commandMessage, this.leavedUserCards[(int)substitutedPosition]);
                     this.session.SendMessage(responseMessage);
                     break;
-				case (int)CommandCodes.CommandMatchShuffling:
+				case (int)GameProtocolMessageCodes.Shuffling:
 					GameProtocolMessageInterpreter.ParseCommandMessageShuffling(commandMessage, out playerId);
 					this.Shuffle(playerId);
 					break;
-				case (int)CommandCodes.CommandMatchCutCardStack:
+				case (int)GameProtocolMessageCodes.CutCardStack:
 					GameProtocolMessageInterpreter.ParseCommandMessageCutCardStack(commandMessage, out playerId);
 					this.CutCardStack(playerId);
 					break;
-				case (int)CommandCodes.CommandMatchDistributeCards:
+				case (int)GameProtocolMessageCodes.DistributeCards:
 					GameProtocolMessageInterpreter.ParseCommandMessageDistributeCards(commandMessage, out playerId);
 					this.DistributesCards(playerId, NUMBER_OF_CARDS);
 					PlayersCollection players = this.GetPlayers();
@@ -1096,7 +1096,7 @@ namespace VelveMex.GameManagement.Server
 						player.SendMessage(responseMessage);
 					}
 					break;
-				case (int)CommandCodes.CommandMatchTakeCardFromStack:
+				case (int)GameProtocolMessageCodes.TakeCardFromStack:
 					GameProtocolMessageInterpreter.ParseCommandMessageTakeCardFromStack(commandMessage, out playerId);
 					Card takenCard = this.TakeACardFromStack(playerId);
 					IPlayer takingPlayer = this.GetPlayerById(playerId);
@@ -1104,22 +1104,22 @@ namespace VelveMex.GameManagement.Server
 					takingPlayer.SendMessage(responseMessage);
                     this.UpdateMatchSteps();
 					break;
-				case (int)CommandCodes.CommandMatchMakePozzetti:
+				case (int)GameProtocolMessageCodes.MakePozzetti:
 					GameProtocolMessageInterpreter.ParseCommandMessageMakePozzetti(commandMessage, out playerId);
 					this.CreatesPozzetti(playerId);
 					break;
-				case (int)CommandCodes.CommandMatchDiscardCard:
+				case (int)GameProtocolMessageCodes.DiscardCard:
 					GameProtocolMessageInterpreter.ParseCommandMessageDiscardCard(commandMessage, out playerId, out card);
 					this.DiscardCard(playerId, card);
                     this.UpdateMatchSteps();
 				    this.CheckLastTurn();
                     break;
-				case (int)CommandCodes.CommandMatchTakeDiscardSet:
+				case (int)GameProtocolMessageCodes.TakeDiscardSet:
 					GameProtocolMessageInterpreter.ParseCommandMessageTakeDiscardSet(commandMessage, out playerId);
 					this.TakeDiscardCardSet(playerId);
                     this.UpdateMatchSteps();
                     break;
-				case (int)CommandCodes.CommandMatchPullDownCardSet:
+				case (int)GameProtocolMessageCodes.PullDownCardSet:
 					GameProtocolMessageInterpreter.ParseCommandMessagePullDownCardSet(commandMessage, out playerId, out tempCardSet);
 					this.PullDownCardSet(playerId, tempCardSet);
 					responseMessage = this.messageFactory.CreateResponseMessageCardSetPulledDown(commandMessage, playerId, tempCardSet);
@@ -1128,13 +1128,13 @@ namespace VelveMex.GameManagement.Server
 					this.OnCardSetPulledDown(cse);
                     this.UpdateMatchSteps();
 					break;
-				case (int)CommandCodes.CommandMatchPlayerChangeStatus:
+				case (int)GameProtocolMessageCodes.ChangePlayerStatus:
 					GameProtocolMessageInterpreter.ParseCommandMessagePlayerChangeStatus(commandMessage, out playerId, out tempPollCode);
 					PlayerPersonalStatus tempStatus = PlayerPersonalStatus.Online;
 					tempStatus = (PlayerPersonalStatus)tempPollCode;
 					this.ChangeStatus(playerId, tempStatus);
 					break;
-				case (int)CommandCodes.CommandMatchSetPlayerPosition:
+				case (int)GameProtocolMessageCodes.SetPlayerPosition:
 					GameProtocolMessageInterpreter.ParseCommandMessageSetPlayerPosition(commandMessage, out playerId, out tempCharOnTablePosNum);
 					OnTablePosition tempPosition = OnTablePosition.None;
 					tempPosition = (OnTablePosition)tempCharOnTablePosNum;
@@ -1143,16 +1143,16 @@ namespace VelveMex.GameManagement.Server
 					responseMessage = this.messageFactory.CreateResponseMessageSetMatchPosition(commandMessage, playerId, result);
 					this.session.SendMessage(responseMessage);
 					break;
-				case (int)CommandCodes.CommandMatchReadyToPlay:
+				case (int)GameProtocolMessageCodes.ReadyToPlay:
 					GameProtocolMessageInterpreter.ParseCommandMessageReadyToPlay(commandMessage, out playerId);
 					lock (this) { this.ReadyToPlay(playerId); }
 					break;
-                case (int)CommandCodes.CommandMatchPlayerObservingMatch:
+                case (int)GameProtocolMessageCodes.ObserveMatch:
 					GameProtocolMessageInterpreter.ParseCommandMessagePlayerObservingMatch(commandMessage, out playerId);
 					this.ObserveMatch(playerId);
 					break;
 
-                case (int)CommandCodes.CommandMatchAbandonRequest:
+                case (int)GameProtocolMessageCodes.AbandonRequest:
                     GameProtocolMessageInterpreter.ParseCommandMessageAbandonRequest(commandMessage, out playerId);
                     ServerPlayer requestingPlayer = (ServerPlayer)this.GetPlayerById(playerId);
                     if (requestingPlayer != null)
@@ -1165,7 +1165,7 @@ namespace VelveMex.GameManagement.Server
                         this.SendMessageToPlayers(message, playerId);
                     }
                     break;
-                case (int)CommandCodes.CommandMatchSuspensionRequest:
+                case (int)GameProtocolMessageCodes.SuspensionRequest:
                     GameProtocolMessageInterpreter.ParseCommandMessageSuspensionRequest(commandMessage, out playerId);
                     ServerPlayer suspendingPlayer = (ServerPlayer)this.GetPlayerById(playerId);
                     if (suspendingPlayer != null)
@@ -1178,11 +1178,11 @@ namespace VelveMex.GameManagement.Server
                         this.SendMessageToPlayers(message, playerId);
                     }                    
                     break;
-                case (int)CommandCodes.CommandMatchGetAllCardStack:
+                case (int)GameProtocolMessageCodes.GetAllCardsStack:
                     responseMessage = this.messageFactory.CreateResponseMessageGetAllCardStack(commandMessage, this.playingCardStack);
                     this.session.SendMessage(responseMessage);
                     break;
-                case (int)CommandCodes.CommandMatchGetMatchSteps:
+                case (int)GameProtocolMessageCodes.GetMatchSteps:
                     responseMessage = this.messageFactory.CreateResponseMessageGetMatchSteps(commandMessage, this.MatchSteps);
                     this.session.SendMessage(responseMessage);
                     break;
@@ -1207,7 +1207,7 @@ namespace VelveMex.GameManagement.Server
             int code = documentMessage.Code;
             switch (code)
             {
-                case (int)ChatCodes.ChatMessage:
+                case (int)GameProtocolMessageCodes.ChatMessage:
                     player = this.GetPlayerById(documentMessage.SenderId);
                     if (player != null)
                     {
@@ -1223,7 +1223,7 @@ namespace VelveMex.GameManagement.Server
                     ChatMessageEventArgs cme = new ChatMessageEventArgs(senderId, senderUsername, documentMessage.Body);
                     OnChatMessageReceived(cme);
                     break;
-                case (int)ResponseCodes.PollResponseMessage:
+                case (int)GameProtocolMessageCodes.ResponseToPoll:
                     GameProtocolMessageInterpreter.ParseDocumentMessageResponseToPoll(documentMessage, out tempPollCode);
                     if (tempPollCode == (int)ResponseTypes.AbandonConfirmedRequest || tempPollCode == (int)ResponseTypes.AbandonRequestRefused)
                     {
@@ -1971,7 +1971,7 @@ namespace VelveMex.GameManagement.Server
         private bool AllPlayersReadyToPlay()
         {
             bool result = false;
-            if (this.MatchType != MatchType.None)
+            if (this.MatchType != MatchType.NotSpecified)
             {
                 if (this.MatchType == MatchType.TwoPlayer)
                 {
@@ -2214,7 +2214,7 @@ namespace VelveMex.GameManagement.Server
                 if (allowPlayer)
                 {
                     this.abandonedPlayers.Remove(username);
-                    if (player.Role == UserRole.Guest)
+                    if (player.Role == UserRole.Admin)
                     {
                         PlayerDataGateway.RemoveGuestAbbandon(player.Username);
                     }
@@ -2621,7 +2621,7 @@ namespace VelveMex.GameManagement.Server
         {
             try
             {
-                if (this.MatchStatus != MatchStatus.NotSet && this.MatchStatus != MatchStatus.WaitForStart && this.MatchStatus != MatchStatus.Completed)
+                if (this.MatchStatus != MatchStatus.Created && this.MatchStatus != MatchStatus.WaitForStart && this.MatchStatus != MatchStatus.Completed)
                 {
                     int numOfPlayers = (int)this.MatchType;
                     string[] userNames = new string[numOfPlayers];
@@ -2700,7 +2700,7 @@ namespace VelveMex.GameManagement.Server
         /// </summary>
         public override void SendChatMessage(string message)
         {
-            Message chatMessage = new Message(MessageTypes.Document, (int)ChatCodes.ChatMessage);
+            Message chatMessage = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.ChatMessage);
             chatMessage.Body = message;
             this.session.SendMessageToAll(chatMessage);
         }

@@ -289,12 +289,12 @@ namespace VelveMex.GameManagement.Server
 
 			switch(code)
 			{
-				case (int)GameProtocolCodes.QueryMatchInfo:
+				case (int)GameProtocolMessageCodes.QueryMatchInfo:
                     // modificato per avere i dati di + tavoli contemporaneamente
 					matchList = null;
 					GameProtocolMessageInterpreter.ParseCommandMessageQueryMatchInfo(commandMessage, out matchList);
 
-					responseMessage = new Message(MessageTypes.Document, (int)GameProtocolCodes.QueryMatchInfo);
+					responseMessage = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.QueryMatchInfo);
 					responseMessage.ContainerId = channel.UniqueId;
 					responseMessage.CorrelationId = commandMessage.MessageId;
 					responseMessage.DestinationId = commandMessage.SenderId;
@@ -317,7 +317,7 @@ namespace VelveMex.GameManagement.Server
 					channel.SendMessage(responseMessage);
                     break;
 
-                case (int)GameProtocolCodes.QueryPlayerStoredMatches:
+                case (int)GameProtocolMessageCodes.QueryPlayerStoredMatches:
                     // The requester's own SenderId picks the player, so only that player's stored
                     // games are returned. An unknown sender gets no reply.
                     playerId = commandMessage.SenderId;
@@ -330,7 +330,7 @@ namespace VelveMex.GameManagement.Server
 
                         ArrayList storedMatches = matchDataGateway.GetAllStoredMatches(userId);
 
-                        responseMessage = new Message(MessageTypes.Document, (int)GameProtocolCodes.QueryPlayerStoredMatches);
+                        responseMessage = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.QueryPlayerStoredMatches);
                         responseMessage.ContainerId = channel.UniqueId;
                         responseMessage.CorrelationId = commandMessage.MessageId;
                         responseMessage.DestinationId = commandMessage.SenderId;
@@ -363,7 +363,7 @@ namespace VelveMex.GameManagement.Server
             {
                 // The chat message goes to everyone in the channel, the sender included, before
                 // the local event is raised.
-                case (int)GameProtocolCodes.ChatMessage:
+                case (int)GameProtocolMessageCodes.ChatMessage:
                     IPlayer sender = GetPlayerById(documentMessage.SenderId);
                     channel.SendMessageToAll(documentMessage);
                     ChatMessageEventArgs e = new ChatMessageEventArgs(sender.PlayerId, sender.Username, documentMessage.Body);
@@ -486,7 +486,7 @@ namespace VelveMex.GameManagement.Server
 
 		public override void SendChatMessage(string message)
 		{
-			Message m = new Message(MessageTypes.Document, (int)GameProtocolCodes.ChatMessage);
+			Message m = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.ChatMessage);
 			m.Body = message;
 			channel.SendMessageToAll(m);
 		}
@@ -517,7 +517,7 @@ namespace VelveMex.GameManagement.Server
             }
             string sBuilderStr = emacoo.ZipLib.GetCompressedString(sBuilder.ToString());
 
-             Message m = new Message(MessageTypes.Event, (int)GameProtocolCodes.TournamentScore);
+             Message m = new Message(MessageTypes.Event, (int)GameProtocolMessageCodes.UpdateTorneoStats);
              m.Body = sBuilderStr;
              SendMessageToAll(m);
 
@@ -597,7 +597,7 @@ namespace VelveMex.GameManagement.Server
 		/// </summary>
 		private void MatchCalls(Guid matchGuid, Guid playerGuid, OnTablePosition position)
 		{
-            Message message = new Message(MessageTypes.Event, (int)GameProtocolCodes.MatchCalls);
+            Message message = new Message(MessageTypes.Event, (int)GameProtocolMessageCodes.TorneoTableAddUserEvent);
 			
 			message.DestinationId = playerGuid;
 

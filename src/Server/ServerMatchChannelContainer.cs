@@ -253,7 +253,7 @@ namespace VelveMex.GameManagement.Server
         public override void SendChatMessage(string message)
         {
             Message chatMessage = new Message(MessageTypes.Document,
-                (int)DocumentMessageCodes.ChatMessage);
+                (int)GameProtocolMessageCodes.ChatMessage);
             chatMessage.Body = message;
 
             channelContainer.SendMessageToAll(chatMessage);
@@ -347,6 +347,7 @@ namespace VelveMex.GameManagement.Server
                 player = new ServerPlayer((ServerUser)user, false);
             else
                 player = new ServerPlayer((ServerUser)user, true);
+            player.Initialize();
 
             PlayersDirectory.AddPlayer(player);
 
@@ -518,14 +519,14 @@ namespace VelveMex.GameManagement.Server
             {
                 // The reply lists, for each requested channel, its id and its match and player
                 // counts; unknown ids are skipped silently.
-                case CommandMessageCodes.GetChannelMatches:
+                case (int)GameProtocolMessageCodes.QueryMatchChannelInfo:
                     List<Guid> channelIds = null;
 
                     GameProtocolMessageInterpreter.ParseCommandMessageQueryMatchChannelInfo(commandMessage,
                         out channelIds);
 
                     responseMessage = new Message(MessageTypes.Command,
-                        CommandMessageCodes.GetChannelMatches);
+                        (int)GameProtocolMessageCodes.QueryMatchChannelInfo);
                     responseMessage.ContainerId = channelContainer.UniqueId;
                     // CorrelationId ties the reply to the request and DestinationId sends it back
                     // only to the requester.
@@ -554,14 +555,14 @@ namespace VelveMex.GameManagement.Server
                     channelContainer.SendMessage(responseMessage);
                     break;
 
-                case CommandMessageCodes.GetChannelPlayerProfiles:
+                case (int)GameProtocolMessageCodes.QueryPlayerProfiles:
                     List<Guid> playerIds = null;
 
                     GameProtocolMessageInterpreter.ParseCommandMessageQueryPlayerProfiles(commandMessage,
                         out playerIds);
 
                     responseMessage = new Message(MessageTypes.Command,
-                        CommandMessageCodes.GetChannelPlayerProfiles);
+                        (int)GameProtocolMessageCodes.QueryPlayerProfiles);
                     responseMessage.ContainerId = channelContainer.UniqueId;
                     responseMessage.CorrelationId = commandMessage.MessageId;
                     responseMessage.DestinationId = commandMessage.SenderId;
@@ -595,7 +596,7 @@ namespace VelveMex.GameManagement.Server
                     channelContainer.SendMessage(responseMessage);
                     break;
 
-                case CommandMessageCodes.ReadProfile:
+                case (int)GameProtocolMessageCodes.ReadProfile:
                     Guid playerId1;
 
                     GameProtocolMessageInterpreter.ParseCommandMessageReadProfile(commandMessage,
@@ -614,7 +615,7 @@ namespace VelveMex.GameManagement.Server
                     }
                     break;
 
-                case CommandMessageCodes.GetPlayerFriendsList:
+                case (int)GameProtocolMessageCodes.QueryPlayerFriendsList:
                     Guid playerId2;
 
                     GameProtocolMessageInterpreter.ParseCommandMessageGetPlayerFriendsList(commandMessage,
@@ -642,7 +643,7 @@ namespace VelveMex.GameManagement.Server
                     }
                     break;
 
-                case CommandMessageCodes.GetPlayerBlackList:
+                case (int)GameProtocolMessageCodes.QueryPlayerBlackList:
                     Guid playerId3;
 
                     GameProtocolMessageInterpreter.ParseCommandMessageGetPlayerBlackList(commandMessage,
@@ -680,7 +681,7 @@ namespace VelveMex.GameManagement.Server
 
             switch (messageCode)
             {
-                case DocumentMessageCodes.ChatMessage:
+                case (int)GameProtocolMessageCodes.ChatMessage:
                     IPlayer player = GetPlayerById(documentMessage.SenderId);
                     // Chat from senders not in PlayersDirectory is dropped without being relayed.
                     if (player != null)
@@ -788,7 +789,7 @@ namespace VelveMex.GameManagement.Server
 										// A participant counts as missing if absent from the
 										// Torneo room, or present but already playing, observing,
 										// or not in a match.
-										if (player.IsPlaying || player.IsObserver || player.PlayerMatchStatus == PlayerMatchStatus.NotInMatch)
+										if (player.IsPlaying || player.IsObserver || player.PlayerMatchStatus == PlayerMatchStatus.NotSet)
                             {
                                 NotOnTable = NotOnTable + Partecipanti[i].Username + ",";
                                 WarningMatch = true;
@@ -840,7 +841,7 @@ namespace VelveMex.GameManagement.Server
 
         private void MatchCalls(Guid matchGuid, Guid playerGuid, OnTablePosition position)
         {
-            Message matchDetailsMessage = new Message(MessageTypes.Command, CommandMessageCodes.MatchDetails);
+            Message matchDetailsMessage = new Message(MessageTypes.Command, (int)GameProtocolMessageCodes.TorneoTableAddUserEvent);
             matchDetailsMessage.DestinationId = playerGuid;
 
             StringBuilder matchDetailsStringBuilder = new StringBuilder();

@@ -176,7 +176,7 @@ namespace VelveMex.GameManagement.Server
 
 			switch( eventCode )
 			{
-				case (int)GameProtocolMessage.ReadProfile:
+				case (int)GameProtocolMessageCodes.ReadProfile:
 					GameProtocolMessageInterpreter.ParseCommandMessageReadProfile( commandMessage, out id );
 					ServerPlayerProfile profile = (ServerPlayerProfile)this.GetProfile();
 					// The reply carries the caller's profile and current match status, whatever id
@@ -194,7 +194,7 @@ namespace VelveMex.GameManagement.Server
 			int eventCode = documentMessage.Code;
 			switch( eventCode )
 			{
-				case (int)GameProtocolMessage.ChatMessage:
+				case (int)GameProtocolMessageCodes.ChatMessage:
 					senderID = this.PlayerId;
 					senderName = this.Username;
 
@@ -205,7 +205,7 @@ namespace VelveMex.GameManagement.Server
 					// Send this message to other player, and raise event
 					this.OnChatMessageReceived( chatMessageArgs );
 					break;
-				case (int)GameProtocolMessage.TrillMessage:
+				case (int)GameProtocolMessageCodes.TrillMessage:
 					senderID = this.PlayerId;
 					senderName = this.Username;
 
@@ -401,13 +401,13 @@ namespace VelveMex.GameManagement.Server
 		{
 			// Chat sent from the server goes out as a Command message, while chat arriving from a
 			// client is handled as a Document message.
-			IMessage cmdMessage = new Message( VelveMex.CommunicationLayer.MessageTypes.Command, (int)GameProtocolMessage.ChatMessage );
+			IMessage cmdMessage = new Message( VelveMex.CommunicationLayer.MessageTypes.Command, (int)GameProtocolMessageCodes.ChatMessage );
 			cmdMessage.Body = message;
 			user.SendMessage( cmdMessage );
 		}
 		public override void SendTrillMessage( string message )
 		{
-			IMessage cmdMessage = new Message( VelveMex.CommunicationLayer.MessageTypes.Command, (int)GameProtocolMessage.TrillMessage );
+			IMessage cmdMessage = new Message( VelveMex.CommunicationLayer.MessageTypes.Command, (int)GameProtocolMessageCodes.TrillMessage );
 			cmdMessage.Body = message;
 			user.SendMessage( cmdMessage );
 		}
