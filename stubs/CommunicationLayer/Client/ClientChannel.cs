@@ -1,0 +1,316 @@
+// Stand-in for the outside message transport (VelveMex.CommunicationLayer.Client): a channel (a
+// lobby room) and its sessions (tables) as the client sees them. Joining, leaving, creating and
+// destroying are requests to the server; the events come back from it.
+using System;
+using System.Collections.Generic;
+
+namespace VelveMex.CommunicationLayer.Client
+{
+	public class ClientChannel : IChannel
+	{
+		readonly ClientChannelContainer container;
+		internal readonly Dictionary<Guid, ClientSession> sessions = new Dictionary<Guid, ClientSession>();
+		readonly Dictionary<Guid, ClientUser> members = new Dictionary<Guid, ClientUser>();
+
+		internal ClientChannel(ClientChannelContainer container, Guid channelId, string channelName)
+		{
+			this.container = container;
+			ChannelId = channelId;
+			ChannelName = channelName;
+		}
+
+		public Guid ChannelId { get; private set; }
+		public string ChannelName { get; private set; }
+		public Guid UniqueId { get { return ChannelId; } }
+
+		public event MessageEventHandler CommandMessageReceived;
+		public event MessageEventHandler DocumentMessageReceived;
+		public event MessageEventHandler EventMessageReceived;
+		public event MessageEventHandler ErrorMessageReceived;
+		public event UserEventHandler UserJoinedChannel;
+		public event UserEventHandler UserLeavedChannel;
+		public event SessionEventHandler SessionCreated;
+		public event SessionEventHandler SessionDestroyed;
+
+		/// <summary>Asks to join; the joiner then gets the room's members and sessions as events.</summary>
+		public void JoinChannel(Guid userId, string username)
+		{
+			container.Send("JOINC", Wire.Id(ChannelId));
+		}
+
+		public void LeaveChannel(Guid userId)
+		{
+			container.Send("LEAVEC", Wire.Id(ChannelId));
+		}
+
+		/// <summary>Asks the server for a session; SessionCreated follows. Returns the new session's id.</summary>
+		public Guid CreateSession(string sessionName, string sessionMetadata)
+		{
+			Guid sessionId = Guid.NewGuid();
+			container.Send("CREATES", Wire.Id(ChannelId), Wire.Id(sessionId), sessionName, sessionMetadata);
+			return sessionId;
+		}
+
+		public void DestroySession(Guid sessionId)
+		{
+			container.Send("DESTROYS", Wire.Id(sessionId));
+		}
+
+		public ISession GetSessionById(Guid sessionId)
+		{
+			lock (container.sync)
+			{
+				ClientSession session;
+				return sessions.TryGetValue(sessionId, out session) ? session : null;
+			}
+		}
+
+		/// <summary>Asks the server for the room's sessions (on the reader thread: the ones known here).</summary>
+		public SessionCollection GetSessions()
+		{
+			string[] reply = container.Request("LISTS", Wire.Id(ChannelId));
+			SessionCollection result = new SessionCollection();
+			lock (container.sync)
+			{
+				if (reply != null)
+				{
+					Dictionary<Guid, ClientSession> listed = new Dictionary<Guid, ClientSession>();
+					for (int i = 2; i + 2 < reply.Length; i += 3)
+					{
+						Guid sessionId = Wire.Id(reply[i]);
+						ClientSession session;
+						if (!sessions.TryGetValue(sessionId, out session))
+							session = new ClientSession(container, this, sessionId, reply[i + 1], reply[i + 2]);
+						listed[sessionId] = session;
+					}
+					foreach (Guid sessionId in sessions.Keys)
+						container.sessions.Remove(sessionId);
+					sessions.Clear();
+					foreach (ClientSession session in listed.Values)
+					{
+						sessions[session.SessionId] = session;
+						container.sessions[session.SessionId] = session;
+					}
+				}
+				foreach (ClientSession session in sessions.Values)
+					result.Add(session);
+			}
+			return result;
+		}
+
+		/// <summary>Asks the server for the room's members (on the reader thread: the ones known here).</summary>
+		public UserCollection GetUsers()
+		{
+			string[] reply = container.Request("LISTU", Wire.Id(ChannelId));
+			UserCollection result = new UserCollection();
+			lock (container.sync)
+			{
+				if (reply != null)
+				{
+					members.Clear();
+					for (int i = 2; i + 2 < reply.Length; i += 3)
+						members[Wire.Id(reply[i])] = container.GetUser(Wire.Id(reply[i]), reply[i + 1], reply[i + 2]);
+				}
+				foreach (ClientUser user in members.Values)
+					result.Add(user);
+			}
+			return result;
+		}
+
+		/// <summary>Sends to the server's channel (an empty ContainerId becomes the channel id).</summary>
+		public void SendMessage(IMessage message)
+		{
+			container.Send(Wire.FromMessage(message, ChannelId));
+		}
+
+		public IMessage ReceiveMessageByCorrelationId(Guid correlationId)
+		{
+			return container.ReceiveMessageByCorrelationId(correlationId);
+		}
+
+		/// <summary>Forgets the channel here; the server's channel stays.</summary>
+		public void Destroy()
+		{
+			container.Forget(this);
+		}
+
+		internal void Raise(IMessage message)
+		{
+			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
+		}
+
+		internal void OnUserJoined(ClientUser user)
+		{
+			lock (container.sync)
+			{
+				if (members.ContainsKey(user.UserId))
+					return;
+				members[user.UserId] = user;
+			}
+			UserEventHandler handler = UserJoinedChannel;
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+
+		internal void OnUserLeft(Guid userId)
+		{
+			ClientUser user;
+			lock (container.sync)
+			{
+				if (!members.TryGetValue(userId, out user))
+					return;
+				members.Remove(userId);
+			}
+			UserEventHandler handler = UserLeavedChannel;
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+
+		/// <summary>The session is registered before SessionCreated is raised.</summary>
+		internal void OnSessionCreated(Guid sessionId, string sessionName, string sessionMetadata)
+		{
+			ClientSession session = new ClientSession(container, this, sessionId, sessionName, sessionMetadata);
+			lock (container.sync)
+			{
+				if (sessions.ContainsKey(sessionId))
+					return;
+				sessions[sessionId] = session;
+				container.sessions[sessionId] = session;
+			}
+			SessionEventHandler handler = SessionCreated;
+			if (handler != null)
+				handler(this, new SessionEventArgs(ChannelId, sessionId, sessionName, sessionMetadata));
+		}
+
+		internal void OnSessionDestroyed(Guid sessionId)
+		{
+			ClientSession session;
+			lock (container.sync)
+			{
+				if (!sessions.TryGetValue(sessionId, out session))
+					return;
+				sessions.Remove(sessionId);
+				container.sessions.Remove(sessionId);
+			}
+			SessionEventHandler handler = SessionDestroyed;
+			if (handler != null)
+				handler(this, new SessionEventArgs(ChannelId, sessionId, session.SessionName, session.SessionMetadata));
+		}
+
+		internal void Forget(ClientSession session)
+		{
+			lock (container.sync)
+			{
+				sessions.Remove(session.SessionId);
+				container.sessions.Remove(session.SessionId);
+			}
+		}
+	}
+
+	public class ClientSession : ISession
+	{
+		readonly ClientChannelContainer container;
+		readonly Dictionary<Guid, ClientUser> members = new Dictionary<Guid, ClientUser>();
+
+		internal ClientSession(ClientChannelContainer container, ClientChannel channel, Guid sessionId, string sessionName, string sessionMetadata)
+		{
+			this.container = container;
+			Channel = channel;
+			SessionId = sessionId;
+			SessionName = sessionName;
+			SessionMetadata = sessionMetadata;
+		}
+
+		public ClientChannel Channel { get; private set; }
+		public Guid SessionId { get; private set; }
+		public string SessionName { get; private set; }
+		public string SessionMetadata { get; private set; }
+		public Guid UniqueId { get { return SessionId; } }
+
+		public event MessageEventHandler CommandMessageReceived;
+		public event MessageEventHandler DocumentMessageReceived;
+		public event MessageEventHandler EventMessageReceived;
+		public event MessageEventHandler ErrorMessageReceived;
+		public event UserEventHandler UserJoinedSession;
+		public event UserEventHandler UserLeavedSession;
+
+		/// <summary>Asks to join; the joiner then gets the session's members as events.</summary>
+		public void JoinSession(Guid userId, string username)
+		{
+			container.Send("JOINS", Wire.Id(SessionId));
+		}
+
+		public void LeaveSession(Guid userId)
+		{
+			container.Send("LEAVES", Wire.Id(SessionId));
+		}
+
+		/// <summary>Asks the server for the session's members (on the reader thread: the ones known here).</summary>
+		public UserCollection GetUsers()
+		{
+			string[] reply = container.Request("LISTU", Wire.Id(SessionId));
+			UserCollection result = new UserCollection();
+			lock (container.sync)
+			{
+				if (reply != null)
+				{
+					members.Clear();
+					for (int i = 2; i + 2 < reply.Length; i += 3)
+						members[Wire.Id(reply[i])] = container.GetUser(Wire.Id(reply[i]), reply[i + 1], reply[i + 2]);
+				}
+				foreach (ClientUser user in members.Values)
+					result.Add(user);
+			}
+			return result;
+		}
+
+		/// <summary>Sends to the server's session (an empty ContainerId becomes the session id).</summary>
+		public void SendMessage(IMessage message)
+		{
+			container.Send(Wire.FromMessage(message, SessionId));
+		}
+
+		public IMessage ReceiveMessageByCorrelationId(Guid correlationId)
+		{
+			return container.ReceiveMessageByCorrelationId(correlationId);
+		}
+
+		/// <summary>Forgets the session here; the server's session stays.</summary>
+		public void Destroy()
+		{
+			Channel.Forget(this);
+		}
+
+		internal void Raise(IMessage message)
+		{
+			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
+		}
+
+		internal void OnUserJoined(ClientUser user)
+		{
+			lock (container.sync)
+			{
+				if (members.ContainsKey(user.UserId))
+					return;
+				members[user.UserId] = user;
+			}
+			UserEventHandler handler = UserJoinedSession;
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+
+		internal void OnUserLeft(Guid userId)
+		{
+			ClientUser user;
+			lock (container.sync)
+			{
+				if (!members.TryGetValue(userId, out user))
+					return;
+				members.Remove(userId);
+			}
+			UserEventHandler handler = UserLeavedSession;
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+	}
+}
