@@ -101,20 +101,7 @@ namespace VelveMex.CommunicationLayer.Client
 		/// <summary>Asks the server for the room's members (on the reader thread: the ones known here).</summary>
 		public UserCollection GetUsers()
 		{
-			string[] reply = container.Request("LISTU", Wire.Id(ChannelId));
-			UserCollection result = new UserCollection();
-			lock (container.sync)
-			{
-				if (reply != null)
-				{
-					members.Clear();
-					for (int i = 2; i + 2 < reply.Length; i += 3)
-						members[Wire.Id(reply[i])] = container.GetUser(Wire.Id(reply[i]), reply[i + 1], reply[i + 2]);
-				}
-				foreach (ClientUser user in members.Values)
-					result.Add(user);
-			}
-			return result;
+			return container.ListUsers(ChannelId, members);
 		}
 
 		/// <summary>Sends to the server's channel (an empty ContainerId becomes the channel id).</summary>
@@ -248,20 +235,7 @@ namespace VelveMex.CommunicationLayer.Client
 		/// <summary>Asks the server for the session's members (on the reader thread: the ones known here).</summary>
 		public UserCollection GetUsers()
 		{
-			string[] reply = container.Request("LISTU", Wire.Id(SessionId));
-			UserCollection result = new UserCollection();
-			lock (container.sync)
-			{
-				if (reply != null)
-				{
-					members.Clear();
-					for (int i = 2; i + 2 < reply.Length; i += 3)
-						members[Wire.Id(reply[i])] = container.GetUser(Wire.Id(reply[i]), reply[i + 1], reply[i + 2]);
-				}
-				foreach (ClientUser user in members.Values)
-					result.Add(user);
-			}
-			return result;
+			return container.ListUsers(SessionId, members);
 		}
 
 		/// <summary>Sends to the server's session (an empty ContainerId becomes the session id).</summary>

@@ -144,6 +144,25 @@ namespace VelveMex.CommunicationLayer.Client
 			return replies.Take(requestId, TransportSettings.ReplyTimeout) as string[];
 		}
 
+		/// <summary>Asks the server for the members of a channel or session and refreshes members with them.</summary>
+		internal UserCollection ListUsers(Guid containerId, Dictionary<Guid, ClientUser> members)
+		{
+			string[] reply = Request("LISTU", Wire.Id(containerId));
+			UserCollection result = new UserCollection();
+			lock (sync)
+			{
+				if (reply != null)
+				{
+					members.Clear();
+					for (int i = 2; i + 2 < reply.Length; i += 3)
+						members[Wire.Id(reply[i])] = GetUser(Wire.Id(reply[i]), reply[i + 1], reply[i + 2]);
+				}
+				foreach (ClientUser user in members.Values)
+					result.Add(user);
+			}
+			return result;
+		}
+
 		internal ClientUser GetUser(Guid userId, string username, string metadata)
 		{
 			lock (sync)

@@ -46,6 +46,7 @@ namespace VelveMex.CommunicationLayer.Server
 			dispatcher.Start();
 
 			listener = new TcpListener(TransportSettings.Address, TransportSettings.Port);
+			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listener.Start();
 			Thread acceptor = new Thread(AcceptLoop);
 			acceptor.IsBackground = true;
@@ -326,10 +327,17 @@ namespace VelveMex.CommunicationLayer.Server
 					break;
 				case "TORNEO":
 					TorneoStatusEventArgs e = new TorneoStatusEventArgs(Int32.Parse(f[2]));
-					TorneoStatusEventHandler handler = GetTorneoStatus;
-					if (handler != null)
-						handler(this, e);
-					user.Send("TORNEO", f[1], e.Stato.ToString(), e.TurnoID.ToString(), e.Metadata);
+					try
+					{
+						TorneoStatusEventHandler handler = GetTorneoStatus;
+						if (handler != null)
+							handler(this, e);
+					}
+					finally
+					{
+						// the asker always gets an answer, even when the handler fails
+						user.Send("TORNEO", f[1], e.Stato.ToString(), e.TurnoID.ToString(), e.Metadata);
+					}
 					break;
 			}
 		}
