@@ -169,7 +169,7 @@ namespace VelveMex.GameManagement.Types
 
 		public int GetScore()
 		{
-			throw new Exception("The method or operation is not implemented.");
+			return VelveMex.GameManagement.RuleEngine.ApplicatedRule.GetScore(this, false);
 		}
 
 		public void SortBySuit()
@@ -237,7 +237,7 @@ namespace VelveMex.GameManagement.Types
         this.isOnPlayingTable = Convert.ToBoolean(m.Groups["isOnTable"].Value);
         this.burracoType = (BurracoTypeEnum)Convert.ToInt32(m.Groups["burracoType"].Value);
         this.score = Convert.ToInt32(m.Groups["score"].Value);
-        MatchCollection cardModels = Card.RegularExpression.Matches(m.Groups["cards"].Value);
+        System.Text.RegularExpressions.MatchCollection cardModels = Card.RegularExpression.Matches(m.Groups["cards"].Value);
         foreach (Match cardModel in cardModels)
         {
           Card c = new Card();

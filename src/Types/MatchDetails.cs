@@ -60,7 +60,7 @@ namespace VelveMex.GameManagement.Types
 				this.SetType = (MatchSetType)Convert.ToInt32( match.Groups[ "setType" ].Value );
 				this.PlayerPosition = (OnTablePosition)Convert.ToInt32( match.Groups[ "playerPosition" ].Value );
 
-				MatchCollection plMatches = regPlayers.Matches( modelData );
+				System.Text.RegularExpressions.MatchCollection plMatches = regPlayers.Matches( modelData );
 				// The array length comes from the numeric value of Type, so it assumes that value
 				// equals the seat count; a position above that count throws on assignment.
 				this.PlayerNames = new string[(int)this.Type];
