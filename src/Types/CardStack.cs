@@ -57,7 +57,7 @@ namespace VelveMex.GameManagement.Types
 				return;
 			}
 			int point = random.Next(1, cards.Count);
-			ArrayList top = cards.GetRange(0, point);
+			ArrayList top = new ArrayList(cards.GetRange(0, point));
 			cards.RemoveRange(0, point);
 			cards.AddRange(top);
 		}
