@@ -1,13 +1,13 @@
 using System;
 using System.Runtime.CompilerServices;
 
-using BurracoWebTorneoObjects;
+using BurracowebTorneoObjects;
 using VelveMex.Debug;
 using VelveMex.CommunicationLayer;
 using VelveMex.GameManagement.Types;
 using VelveMex.GameManagement.RuleEngine;
 using VelveMex.GameManagement;
-using pelvibex;
+using emacoo;
 
 namespace VelveMex.GameManagement
 {

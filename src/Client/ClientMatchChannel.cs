@@ -447,7 +447,7 @@ namespace VelveMex.GameManagement.Client
         case GameMessageCodes.UpdateTorneoStats:
         {
             // The body of this event arrives compressed.
-            string statsModelData = pelvibex.ZipLib.GetDecompressedString(eventMessage.Body);
+            string statsModelData = emacoo.ZipLib.GetDecompressedString(eventMessage.Body);
             this.OnUpdateTorneoStats(statsModelData);
             break;
         }

@@ -12,7 +12,7 @@ using VelveMex.GameManagement.Gateways;
 using VelveMex.GameManagement.Types;
 using System.Web.Profile;
 using VelveMex.GameManagement;
-using LorranorTorneoObjects;
+using BurracowebTorneoObjects;
 using System.Xml;
 
 
@@ -719,13 +719,13 @@ namespace VelveMex.GameManagement.Server
                 return;
 
             }
-            else if (torneo.Stato == LorranorTorneoObjects.Types.TorneoStato.ON)
+            else if (torneo.Stato == BurracowebTorneoObjects.Types.TorneoStato.ON)
             {
                 e.TurnoID = 0;
                 e.Stato = 1;
 
             }
-            else if (torneo.Stato == LorranorTorneoObjects.Types.TorneoStato.OFF)
+            else if (torneo.Stato == BurracowebTorneoObjects.Types.TorneoStato.OFF)
             {
                 e.TurnoID = 0;
                 e.Stato = 0;
@@ -745,7 +745,7 @@ namespace VelveMex.GameManagement.Server
                 e.Stato = 3;
                 return;
             }
-            else if (turni[0].TurnoConcluso == Turno.TurnoStato.TERMINATO)
+            else if (turni[0].TurnoConcluso == Turno.TurnoStato.Concluso)
             {
 
                 e.Stato = 3;
@@ -898,7 +898,7 @@ namespace VelveMex.GameManagement.Server
 							coppie = Coppia.GetCoppiaCognomiClass(torneoID, TurnoCorrente.Sfide[i].Coppia2Numero);
                 MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameI, TorneoMatch), OnTablePosition.Est);
                 MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameII, TorneoMatch), OnTablePosition.Ovest);
-                TurnoCorrente.Sfide[i].Stato = Sfida.SfidaStato.INCORSO;
+                TurnoCorrente.Sfide[i].Stato = Sfida.SfidaStato.InSfida;
                 TurnoCorrente.Sfide[i].Update();
             }
             
