@@ -1,7 +1,5 @@
 using System;
 
-using VelveMex.GameManagement.Types;
-
 namespace VelveMex.GameManagement
 {
 	/// <summary>
