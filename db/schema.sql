@@ -7,6 +7,9 @@ CREATE TABLE games (
   GameName VARCHAR(255) NOT NULL,
   GameDescription VARCHAR(255) NOT NULL DEFAULT ''
 );
+-- Game 1 is the one the static statistics lookups read and aspnet_users.ApplicationId defaults to;
+-- the gameName of the gameConfiguration section names it.
+INSERT INTO games (GameID, GameName) VALUES (1, 'Burraco');
 
 CREATE TABLE userstats (
   GameID INT NOT NULL,

@@ -45,12 +45,24 @@ namespace VelveMex.GameManagement.Tests
 		}
 
 		/// <summary>
-		/// Aggiunge un utente registrato e ne restituisce lo UserId.
+		/// Aggiunge un utente registrato (gioco 1) con il profilo nello stato dato (1 = approvato)
+		/// e ne restituisce lo UserId.
 		/// </summary>
-		public static int AddUser(string username)
+		public static int AddUser(string username, int accountStatus = 1)
 		{
-			return Convert.ToInt32(Scalar("INSERT INTO aspnet_users (UserName, LoweredUserName, Password) VALUES (?n, ?l, SHA2('pw', 256)); SELECT LAST_INSERT_ID();",
-				"?n", username, "?l", username.ToLower()));
+			return Convert.ToInt32(Scalar("INSERT INTO aspnet_users (UserName, LoweredUserName, Password) VALUES (?n, ?l, SHA2('pw', 256)); " +
+				"INSERT INTO aspnet_profile_searchable (UserID, UserAccountStatus) VALUES (LAST_INSERT_ID(), ?s); SELECT LAST_INSERT_ID();",
+				"?n", username, "?l", username.ToLower(), "?s", accountStatus));
+		}
+
+		/// <summary>
+		/// Una riga di statistiche del gioco 1 in table; archiveDate solo per gli archivi.
+		/// </summary>
+		public static void AddStats(string table, int userId, string username, float score, int played, int won, float fidelity, DateTime? archiveDate = null)
+		{
+			Scalar("INSERT INTO " + table + " (GameID, UserId, Username, MatchPlayedCount, WonMatchCount, LostMatchCount, Score, AbandonCount, TechnicalAbandonCount, FidelityIndex, SuspentionMatchIndex, LastUpdateDate" +
+				(archiveDate.HasValue ? ", ArchiveDate" : "") + ") VALUES (1, ?u, ?n, ?p, ?w, ?p - ?w, ?s, 0, 0, ?f, 0, '2011-01-31'" + (archiveDate.HasValue ? ", ?a" : "") + ")",
+				"?u", userId, "?n", username, "?p", played, "?w", won, "?s", score, "?f", fidelity, "?a", archiveDate);
 		}
 	}
 }
