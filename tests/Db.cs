@@ -15,6 +15,9 @@ namespace VelveMex.GameManagement.Tests
 		{
 			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("it-IT");
 			Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture;
+			// Mono loads the configuration file on first use and is not safe when test classes
+			// running in parallel get there together: load it here, once.
+			ConfigurationManager.GetSection("connectionStrings");
 		}
 
 		public static string ConnectionString

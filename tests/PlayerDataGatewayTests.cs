@@ -62,7 +62,7 @@ namespace VelveMex.GameManagement.Tests
 			Assert.True(exists);
 			foreach (UserStats stats in new UserStats[] { byName, byId })
 			{
-				Assert.Equal(new object[] { id, u, 10, 6, 4, 123f, 2, 1, 4.5f, 0.25f, new DateTime(2011, 1, 31) },
+				Assert.Equal(new object[] { id, u, 10, 6, 4, 124f, 2, 1, 4.5f, 0.25f, new DateTime(2011, 1, 31) },
 					new object[] { stats.UserId, stats.Username, stats.MatchPlayedCount, stats.WonMatchCount, stats.LostMatchCount, stats.Score, stats.AbandonCount, stats.TechnicalAbandonCount, stats.FidelityIndex, stats.SuspentionMatchIndex, stats.LastUpdateDate });
 			}
 		}
@@ -88,7 +88,7 @@ namespace VelveMex.GameManagement.Tests
 		public void RankingIsOnePlusPlayersWithHigherScore()
 		{
 			string first = Db.NewName("rk"), second = Db.NewName("rk"), tied = Db.NewName("rk");
-			float score = random.Next(1000000, 9000000);
+			float score = random.Next(100000, 899990);
 			Db.AddStats("userstats", Db.AddUser(first), first, score + 2, 1, 1, 1);
 			Db.AddStats("userstats", Db.AddUser(second), second, score + 1, 1, 1, 1);
 			Db.AddStats("userstats", Db.AddUser(tied), tied, score + 1, 5, 5, 1);

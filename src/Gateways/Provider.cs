@@ -4,14 +4,26 @@ using System.Configuration;
 namespace VelveMex.GameManagement.Gateways
 {
 	/// <summary>
-	/// Un provider della sezione gameConfiguration: il nome e gli altri attributi
-	/// (connectionString, gameName) in Attributes.
+	/// Un provider della sezione gameConfiguration: il nome e, in Attributes, connectionString e
+	/// gameName. Gli attributi sono proprietà dichiarate, così restano anche quando la sezione
+	/// viene letta attraverso la configurazione web.
 	/// </summary>
 	public class Provider : ConfigurationElement
 	{
-		private NameValueCollection attributes = new NameValueCollection();
+		private static ConfigurationPropertyCollection properties = new ConfigurationPropertyCollection();
 
-		[ConfigurationProperty("name", IsRequired = true, IsKey = true)]
+		static Provider()
+		{
+			properties.Add(new ConfigurationProperty("name", typeof(string), null, ConfigurationPropertyOptions.IsRequired | ConfigurationPropertyOptions.IsKey));
+			properties.Add(new ConfigurationProperty("connectionString", typeof(string), null));
+			properties.Add(new ConfigurationProperty("gameName", typeof(string), null));
+		}
+
+		protected override ConfigurationPropertyCollection Properties
+		{
+			get { return properties; }
+		}
+
 		public string Name
 		{
 			get { return (string)base["name"]; }
@@ -19,13 +31,15 @@ namespace VelveMex.GameManagement.Gateways
 
 		public NameValueCollection Attributes
 		{
-			get { return attributes; }
-		}
-
-		protected override bool OnDeserializeUnrecognizedAttribute(string name, string value)
-		{
-			attributes[name] = value;
-			return true;
+			get
+			{
+				NameValueCollection attributes = new NameValueCollection();
+				foreach (ConfigurationProperty property in properties)
+				{
+					attributes[property.Name] = (string)base[property];
+				}
+				return attributes;
+			}
 		}
 	}
 }
