@@ -55,6 +55,10 @@ namespace VelveMex.CommunicationLayer
 
 	public class ChannelEventArgs : EventArgs
 	{
+		public ChannelEventArgs()
+		{
+		}
+
 		public ChannelEventArgs(Guid channelId, string channelName)
 		{
 			ChannelId = channelId;

@@ -43,7 +43,8 @@ namespace VelveMex.Providers
 			foreach (SettingsProperty property in collection)
 			{
 				SettingsPropertyValue value = new SettingsPropertyValue(property);
-				if (table.Rows.Count > 0 && table.Columns.Contains(property.Name) && table.Rows[0][property.Name] != DBNull.Value)
+				// Column names are matched exactly: UserID (the int key) must not fill the Guid UserId.
+				if (table.Rows.Count > 0 && table.Columns.Contains(property.Name) && table.Columns[property.Name].ColumnName == property.Name && table.Rows[0][property.Name] != DBNull.Value)
 				{
 					object column = table.Rows[0][property.Name];
 					value.PropertyValue = property.PropertyType.IsEnum
