@@ -9,9 +9,25 @@ namespace VelveMex.GameServer
 	/// The start of the game server: the lobby rooms and the "Torneo" room, listening until a
 	/// line "quit" or the end of input.
 	/// </summary>
-	class Program
+	public class Program
 	{
 		static void Main(string[] args)
+		{
+			ServerMatchChannelContainer container = Start();
+			Console.WriteLine("GameServer started");
+
+			string line;
+			while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+			{
+			}
+			container.Destroy();
+			Console.WriteLine("GameServer stopped");
+		}
+
+		/// <summary>
+		/// Sets the culture, makes ProfileCommon resolvable, then opens the rooms and listens.
+		/// </summary>
+		public static ServerMatchChannelContainer Start()
 		{
 			CultureInfo culture = new CultureInfo("it-IT");
 			CultureInfo.DefaultThreadCurrentCulture = culture;
@@ -23,14 +39,7 @@ namespace VelveMex.GameServer
 			container.Initialize();
 			container.CreateDefaultChannels();
 			container.CreateMatchChannel("Torneo");
-			Console.WriteLine("GameServer started");
-
-			string line;
-			while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
-			{
-			}
-			container.Destroy();
-			Console.WriteLine("GameServer stopped");
+			return container;
 		}
 	}
 }
