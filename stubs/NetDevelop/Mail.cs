@@ -1,7 +1,8 @@
 // Stand-in for the outside NetDevelop.Mail: sends one message through System.Net.Mail.SmtpClient.
 // Mono's SmtpClient ignores <mailSettings>, so when appSetting "mailPickupDirectory" names a
-// directory the message is written there (pickup-directory delivery) instead of sent to EmailServer.
+// directory the message is written there (the folder is made if missing) (pickup-directory delivery) instead of sent to EmailServer.
 using System.Configuration;
+using System.IO;
 using System.Net.Mail;
 
 namespace NetDevelop
@@ -23,6 +24,7 @@ namespace NetDevelop
 				string pickup = ConfigurationManager.AppSettings["mailPickupDirectory"];
 				if (!string.IsNullOrEmpty(pickup))
 				{
+					Directory.CreateDirectory(pickup);
 					client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
 					client.PickupDirectoryLocation = pickup;
 				}
