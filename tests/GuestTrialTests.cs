@@ -5,6 +5,7 @@ using System.Linq;
 using VelveMex.CommunicationLayer;
 using VelveMex.CommunicationLayer.Client;
 using VelveMex.GameManagement.Server;
+using VelveMex.GameManagement.Types;
 using Xunit;
 
 namespace VelveMex.GameManagement.Tests
@@ -20,6 +21,7 @@ namespace VelveMex.GameManagement.Tests
 		private readonly GameServerFixture server;
 		private readonly string versionConfig = Path.Combine(Path.GetDirectoryName(typeof(ServerMatchChannelContainer).Assembly.Location), "Version.config");
 		private readonly string originalVersion;
+		private readonly GameProtocolMessageFactory factory = new GameProtocolMessageFactory();
 
 		public GuestTrialTests(GameServerFixture server)
 		{
@@ -154,6 +156,79 @@ namespace VelveMex.GameManagement.Tests
 			AddTrial(physical, email, 11);
 			Logout(Login(email, physical, true));
 			Assert.Empty(Mails(email));
+		}
+
+		[Fact]
+		public void AbandonsAtFirstBanBanForADayAboveSecondBanForLongAndAnEndedBanLetsTheGuestIn()
+		{
+			string email = NewEmail(), physical = Db.NewName("hd");
+			string guest = AddTrial(physical, email, 1, 8);
+			Login(email, physical, false);
+			Assert.Equal(1, Convert.ToInt32(Row("Status", guest)));
+			Assert.Equal(1, Convert.ToInt32(Row("BanDays", guest)));
+			Assert.Contains("Subject: BurracoWeb : Avviso ban per abbandono", Assert.Single(Mails(email)));
+			Login(email, physical, false);
+			Assert.Single(Mails(email));
+
+			physical = Db.NewName("hd");
+			AddTrial(physical, NewEmail(), 1, 12);
+			Logout(Login(NewEmail(), physical, true));
+
+			email = NewEmail();
+			physical = Db.NewName("hd");
+			guest = AddTrial(physical, email, 1, 13);
+			Login(email, physical, false);
+			Assert.Equal(10000, Convert.ToInt32(Row("BanDays", guest)));
+			Assert.Contains("Subject: BurracoWeb : Espulsione per abbandono", Assert.Single(Mails(email)));
+
+			physical = Db.NewName("hd");
+			guest = AddTrial(physical, NewEmail(), 3, 8, 1, 2);
+			Logout(Login(NewEmail(), physical, true));
+			Assert.Equal(0, Convert.ToInt32(Row("Status", guest)));
+			Assert.Equal(9, Convert.ToInt32(Row("Abandon", guest)));
+		}
+
+		[Fact]
+		public void GuestLeavingARunningTableGetsAnAbandonAndLosesItOnTakingTheSeatBack()
+		{
+			string email = NewEmail(), physical = Db.NewName("hd");
+			ClientChannelContainer guest = Login(email, physical, true);
+			string username;
+			ClientChannelContainer other = server.ConnectNewUser("table", out username);
+			Guid roomId = server.Container.GetMatchChannelId("Rosa");
+			IMatchChannel room = server.Container.GetMatchChannelById(roomId);
+			guest.GetChannelById(roomId).JoinChannel(guest.UserId, guest.Username);
+			other.GetChannelById(roomId).JoinChannel(other.UserId, username);
+			GameServerFixture.WaitFor(() => room.IsPlayerInMatchChannel(guest.UserId) && room.IsPlayerInMatchChannel(other.UserId));
+			Guid tableId = other.GetChannelById(roomId).CreateSession(Db.NewName("tavolo"), factory.FormatMatchMetadata(MatchType.TwoPlayer, MatchSetType.UnSet, true, -1, 0, 0, 0));
+			GameServerFixture.WaitFor(() => room.GetMatchById(tableId) != null);
+			ServerMatch table = (ServerMatch)room.GetMatchById(tableId);
+			Sit(guest, tableId, OnTablePosition.Nord);
+			Sit(other, tableId, OnTablePosition.Est);
+			GameServerFixture.WaitFor(() => table.MatchStatus == MatchStatus.Started);
+
+			guest.Disconnect();
+			GameServerFixture.WaitFor(() => Convert.ToInt32(Row("Abandon", guest.Username)) == 1);
+
+			guest = Login(email, physical, true);
+			guest.GetChannelById(roomId).JoinChannel(guest.UserId, guest.Username);
+			Sit(guest, tableId, OnTablePosition.Nord);
+			GameServerFixture.WaitFor(() => Convert.ToInt32(Row("Abandon", guest.Username)) == 0);
+			Logout(guest);
+			Logout(other);
+		}
+
+		private void Sit(ClientChannelContainer client, Guid tableId, OnTablePosition position)
+		{
+			ClientSession session = null;
+			GameServerFixture.WaitFor(() => (session = (ClientSession)client.GetChannels().Select(c => c.GetSessionById(tableId)).FirstOrDefault(t => t != null)) != null);
+			session.JoinSession(client.UserId, client.Username);
+			IMessage seat = factory.CreateCommandMessageSetPlayerPosition(client.UserId, (int)position);
+			seat.ContainerId = tableId;
+			client.SendMessage(seat);
+			IMessage ready = factory.CreateCommandMessageReadyToPlay(client.UserId);
+			ready.ContainerId = tableId;
+			client.SendMessage(ready);
 		}
 	}
 }
