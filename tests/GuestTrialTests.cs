@@ -140,7 +140,7 @@ namespace VelveMex.GameManagement.Tests
 			string guest = AddTrial(physical, email, 15);
 			Login(email, physical, false);
 			Assert.Null(server.Container.GetPlayerByUsername(guest));
-			Assert.Contains("expired ( 0  days)", Assert.Single(Mails(email)));
+			Assert.Contains("has expired", Assert.Single(Mails(email)));
 
 			foreach (int left in new[] { 5, 3 })
 			{
