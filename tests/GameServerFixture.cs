@@ -73,6 +73,27 @@ namespace VelveMex.GameManagement.Tests
 			client.EventMessageReceived += (s, e) => Add(e.Message);
 		}
 
+		/// <summary>
+		/// Also keeps what the client raises on a table (session) it joined.
+		/// </summary>
+		public void Watch(ClientSession session)
+		{
+			session.CommandMessageReceived += (s, e) => Add(e.Message);
+			session.DocumentMessageReceived += (s, e) => Add(e.Message);
+			session.EventMessageReceived += (s, e) => Add(e.Message);
+		}
+
+		/// <summary>
+		/// Every message received so far that satisfies the condition, in order.
+		/// </summary>
+		public System.Collections.Generic.List<IMessage> All(Func<IMessage, bool> condition)
+		{
+			lock (messages)
+			{
+				return messages.FindAll(m => condition(m));
+			}
+		}
+
 		public void Add(IMessage message)
 		{
 			lock (messages)
