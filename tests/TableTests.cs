@@ -218,6 +218,10 @@ namespace VelveMex.GameManagement.Tests
 				Seat second = seats.Single(s => s != first);
 				Assert.NotEqual(starter, first);
 				starter = first;
+				IMessage profile = factory.CreateCommandMessageReadProfile(first.Id);
+				profile.ContainerId = first.Id;
+				first.Client.SendMessage(profile);
+				Assert.Contains("ms=\"" + (int)PlayerMatchStatus.IsPlayingInTurn + "\"", first.Inbox.WaitFor(m => m.CorrelationId == profile.MessageId).Body);
 
 				// Emptying the hand takes a pozzetto and passes the turn.
 				int laid = GoOut(first);
@@ -282,6 +286,54 @@ namespace VelveMex.GameManagement.Tests
 				Assert.Equal(inHand, scores[side].CardsInHandScore);
 				Assert.Equal(ScoreTable.POZZETTO_PENALTY - inHand, scores[side].GrandTotal);
 			}
+			Close(seats);
+		}
+
+		[Fact]
+		public void ObserverSeesTheTableAndLiberaGoesOnToTheNextSetBelow2005()
+		{
+			Seat[] seats = Open(MatchType.TwoPlayer, MatchSetType.Libera, OnTablePosition.Nord, OnTablePosition.Est, OnTablePosition.None);
+			Seat nord = seats[0], est = seats[1], observer = seats[2];
+
+			// An occupied seat makes the player an observer.
+			Assert.Contains("<result>False</result>", Sit(observer, OnTablePosition.Nord));
+			Assert.Contains(observer.Id.ToString("N"), Last(nord, GameProtocolMessageCodes.PlayerObservingMatch).Body);
+			ReadyAll(new[] { nord, est });
+			Assert.Contains("<set>1</set>", Last(observer, GameProtocolMessageCodes.SetStarted).Body);
+			Assert.Contains("ss=\"2\" ns=\"0\" cs=\"1\" np=\"2\" no=\"1\"", Details(observer));
+			string view = Ask(observer, factory.CreateCommandMessageGetMatchDetailsForObserver()).Body;
+			Assert.Contains("<obs rc=\"63\"", view);
+			Assert.Contains("<nord nc=\"11\"", view);
+			Assert.Contains("<est nc=\"11\"", view);
+
+			// The cards left at a seat go to whoever takes it over.
+			List<Card> left = Cards(Ask(observer, factory.CreateCommandMessageSubstitution(OnTablePosition.Nord)).Body);
+			Assert.Equal(nord.Hand.Select(c => c.ObjectKey), left.Select(c => c.ObjectKey));
+
+			// Status and chat at the table reach everyone, observer included.
+			nord.Table.SendMessage(factory.CreateCommandMessagePlayerChangeStatus(nord.Id, (int)PlayerPersonalStatus.Busy));
+			Assert.Contains("<status>" + (int)PlayerPersonalStatus.Busy + "</status>", observer.Inbox.WaitFor(Code(GameProtocolMessageCodes.PlayerChangedStatus)).Body);
+			Message chat = new Message(MessageTypes.Document, Code(GameProtocolMessageCodes.ChatMessage));
+			chat.Body = "ciao tavolo";
+			est.Table.SendMessage(chat);
+			Assert.Equal("ciao tavolo", observer.Inbox.WaitFor(Code(GameProtocolMessageCodes.ChatMessage)).Body);
+
+			Seat first = InTurn(seats);
+			Seat second = first == nord ? est : nord;
+			GoOut(first);
+			GoOut(second);
+			GoOut(first);
+			Assert.NotNull(Last(observer, GameProtocolMessageCodes.SetCompleted));
+			Assert.Null(Last(observer, GameProtocolMessageCodes.MatchFinished));
+			Assert.Contains("ss=\"2\" ns=\"0\" cs=\"2\"", Details(observer));
+
+			// One step at the deal and one for each draw, pull-down and discard.
+			string steps = Ask(observer, factory.CreateCommandMessageGetMatchSteps()).Body;
+			Assert.Equal(1 + 3 * 3, steps.Split(new[] { "<step>" }, StringSplitOptions.None).Length - 1);
+
+			// An observer leaving is no player leaving.
+			observer.Table.LeaveSession(observer.Id);
+			GameServerFixture.WaitFor(() => Details(nord).Contains("np=\"2\" no=\"0\""));
 			Close(seats);
 		}
 	}

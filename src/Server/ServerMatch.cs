@@ -800,7 +800,6 @@ namespace VelveMex.GameManagement.Server
             if (this.players.Contains(e.UserId))
             {
                 ServerPlayer leavedPlayer = (ServerPlayer)PlayersDirectory.GetPlayerById(e.UserId);
-                leavedPlayer.ChangeMatchStatus(PlayerMatchStatus.NotSet);
                 System.Threading.Monitor.Enter(this.players);
                 this.players.Remove(e.UserId);
                 System.Threading.Monitor.Exit(this.players);
@@ -861,6 +860,7 @@ namespace VelveMex.GameManagement.Server
                     this.numOfUsers--;
                     this.numOfObservers--;
                 }
+                leavedPlayer.ChangeMatchStatus(PlayerMatchStatus.NotSet);
             }
             base.OnPlayerLeavedMatch(e);
 		}
@@ -1896,8 +1896,8 @@ namespace VelveMex.GameManagement.Server
 						SetEventArgs se = new SetEventArgs(this.MatchId, this.MatchName, this.MatchSetType, this.currentSet);
 						this.OnSetStarted(se);
 						this.currentSetStarted = true;
-                        this.SetNextPlayerWhoStartSet();
                         this.RecreateMatchStructures();
+                        this.SetNextPlayerWhoStartSet();
                         Shuffle(this.NordPlayer.PlayerId);
                         CutCardStack(this.EstPlayer.PlayerId);
                         CreatesPozzetti(this.EstPlayer.PlayerId);
@@ -1932,8 +1932,8 @@ namespace VelveMex.GameManagement.Server
 						SetEventArgs se = new SetEventArgs(this.MatchId, this.MatchName, this.MatchSetType, this.currentSet);
 						this.OnSetStarted(se);
 						this.currentSetStarted = true;
-                        this.SetNextPlayerWhoStartSet();
                         this.RecreateMatchStructures();
+                        this.SetNextPlayerWhoStartSet();
                         Shuffle(this.NordPlayer.PlayerId);
                         CutCardStack(this.EstPlayer.PlayerId);
                         CreatesPozzetti(this.EstPlayer.PlayerId);
