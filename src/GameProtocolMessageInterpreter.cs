@@ -153,6 +153,13 @@ namespace VelveMex.GameManagement
 		#region Events
 
 		/// <summary>
+		/// The player of an event that carries it (&lt;pid&gt;); Guid.Empty when it carries none.
+		/// </summary>
+		public static void ParseEventMessagePlayer(IMessage message, out Guid playerId) { playerId = PlayerId(message); }
+
+		public static void ParseEventMessageSetStarted(IMessage message, out int currentSet) { currentSet = Number(message, "set"); }
+
+		/// <summary>
 		/// Reads the seat event told to the room; in the one told inside the match the match id is
 		/// Guid.Empty. isLeaving is true when the player left the seat.
 		/// </summary>

@@ -170,7 +170,7 @@ namespace VelveMex.GameManagement.Client
 			// the list; an unknown id makes match null here.
 			IMatch match = matches.GetMatchById(e.MatchId);
 			matches.RemoveMatch(e.MatchId);
-			match.Destroy();
+			if (match != null) match.Destroy();
 
 			base.OnMatchDestroyed (e);
 		}
@@ -220,9 +220,8 @@ namespace VelveMex.GameManagement.Client
 
     public override Guid CreateMatch(string matchName, MatchType matchType, MatchSetType matchSetType, bool allowObservers, int turnoID, int sfidaID, int durataTurno)
     {
-      // The tournament, challenge and turn-length arguments are not passed on; the metadata is
-      // built the same as in the shorter overload.
-      return channel.CreateSession(matchName, messageFactory.FormatMatchMetadata(matchType, matchSetType, allowObservers, -1, 0, 0, 0));
+      // The tournament, challenge and turn-length arguments go in the metadata.
+      return channel.CreateSession(matchName, messageFactory.FormatMatchMetadata(matchType, matchSetType, allowObservers, -1, turnoID, sfidaID, durataTurno));
     }
 
     /// <summary>
@@ -307,7 +306,7 @@ namespace VelveMex.GameManagement.Client
 
 		public override bool IsPlayerInMatchChannel(Guid playerId)
 		{
-			throw (new Exception("The method or operation is not implemented."));
+			lock (players) return players.Contains(playerId);
 		}
 
 		public override void SendChatMessage(string message)
