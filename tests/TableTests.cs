@@ -261,11 +261,21 @@ namespace VelveMex.GameManagement.Tests
 		{
 			Seat[] seats = Open(MatchType.FourPlayer, MatchSetType.UnSet, OnTablePosition.Nord, OnTablePosition.Est, OnTablePosition.Sud, OnTablePosition.Ovest);
 			ReadyAll(seats);
-			Assert.Contains("<c ", Last(seats[0], GameProtocolMessageCodes.CardDiscarded).Body);
+			Card pile = new Card();
+			pile.Deserialize(Last(seats[0], GameProtocolMessageCodes.CardDiscarded).Body);
+
+			// Taking the discard pile gives its one card, the first discard, to the player in turn.
+			Seat seat = InTurn(seats);
+			seat.Table.SendMessage(factory.CreateCommandMessageTakeDiscardSet(seat.Id));
+			Details(seat);
+			List<Card> taken = Cards(seat.Inbox.All(m => m.Code == Code(GameProtocolMessageCodes.DiscardSetTaken) && m.MessageType == MessageTypes.Document).Last().Body);
+			Assert.Equal(new[] { pile.ObjectKey }, taken.Select(c => c.ObjectKey));
+			seat.Hand.AddRange(taken);
+			Discard(seat, taken[0]);
+			seat = seats[(Array.IndexOf(seats, seat) + 1) % 4];
 
 			// 108 cards less two pozzetti of 11, four hands of 11 and the first discard: 41 in the
 			// stack; each player discards the card drawn until two are left.
-			Seat seat = InTurn(seats);
 			int draws = 0;
 			while (Last(seats[0], GameProtocolMessageCodes.MatchFinished) == null)
 			{
