@@ -12,144 +12,10 @@ namespace VelveMex.GameManagement.Tests
 	/// Tables played from clients over the transport, with the factory's commands.
 	/// </summary>
 	[Collection("GameServer")]
-	public class TableTests
+	public class TableTests : TableTestBase
 	{
-		private readonly GameServerFixture server;
-		private readonly GameProtocolMessageFactory factory = new GameProtocolMessageFactory();
-
-		public TableTests(GameServerFixture server)
+		public TableTests(GameServerFixture server) : base(server)
 		{
-			this.server = server;
-		}
-
-		private class Seat
-		{
-			public ClientChannelContainer Client;
-			public string Username;
-			public ClientSession Table;
-			public Inbox Inbox;
-			public OnTablePosition Position;
-			public List<Card> Hand = new List<Card>();
-			public Guid Id { get { return Client.UserId; } }
-		}
-
-		private static int Code(GameProtocolMessageCodes code)
-		{
-			return (int)code;
-		}
-
-		/// <summary>
-		/// Clients join a room; the first creates the table; all join it and take the seats given.
-		/// </summary>
-		private Seat[] Open(MatchType type, MatchSetType setType, params OnTablePosition[] positions)
-		{
-			Guid roomId = server.Container.GetMatchChannelId("Gialla");
-			IMatchChannel room = server.Container.GetMatchChannelById(roomId);
-			Seat[] seats = new Seat[positions.Length];
-			Guid tableId = Guid.Empty;
-			for (int i = 0; i < seats.Length; i++)
-			{
-				Seat seat = seats[i] = new Seat();
-				seat.Client = server.ConnectNewUser("table", out seat.Username);
-				seat.Inbox = new Inbox(seat.Client);
-				ClientChannel channel = seat.Client.GetChannelById(roomId);
-				channel.JoinChannel(seat.Id, seat.Username);
-				GameServerFixture.WaitFor(() => room.IsPlayerInMatchChannel(seat.Id));
-				if (i == 0)
-				{
-					tableId = channel.CreateSession(Db.NewName("tavolo"), factory.FormatMatchMetadata(type, setType, true, -1, 0, 0, 0));
-					GameServerFixture.WaitFor(() => room.GetMatchById(tableId) != null);
-				}
-				GameServerFixture.WaitFor(() => channel.GetSessionById(tableId) != null);
-				seat.Table = (ClientSession)channel.GetSessionById(tableId);
-				seat.Inbox.Watch(seat.Table);
-				seat.Table.JoinSession(seat.Id, seat.Username);
-				GameServerFixture.WaitFor(() => room.GetMatchById(tableId).IsPlayerInMatch(seat.Id));
-				if (positions[i] != OnTablePosition.None)
-				{
-					Assert.Contains("<result>True</result>", Sit(seat, positions[i]));
-				}
-			}
-			return seats;
-		}
-
-		private string Sit(Seat seat, OnTablePosition position)
-		{
-			seat.Position = position;
-			return Ask(seat, factory.CreateCommandMessageSetPlayerPosition(seat.Id, (int)position)).Body;
-		}
-
-		/// <summary>
-		/// Sends a command to the table and waits for its reply.
-		/// </summary>
-		private IMessage Ask(Seat seat, IMessage command)
-		{
-			seat.Table.SendMessage(command);
-			return seat.Inbox.WaitFor(m => m.CorrelationId == command.MessageId);
-		}
-
-		/// <summary>
-		/// The match details; once they are back, everything the server sent before has arrived.
-		/// </summary>
-		private string Details(Seat seat)
-		{
-			return Ask(seat, factory.CreateCommandMessageGetMatchDetails()).Body;
-		}
-
-		private IMessage Last(Seat seat, GameProtocolMessageCodes code)
-		{
-			Details(seat);
-			return seat.Inbox.All(m => m.Code == (int)code).LastOrDefault();
-		}
-
-		private static List<Card> Cards(string body)
-		{
-			CardSet set = new CardSet();
-			set.Deserialize(body);
-			return set.ListOfPlayingCards.Cast<Card>().ToList();
-		}
-
-		/// <summary>
-		/// All seats ready: each gets its hand by a private message.
-		/// </summary>
-		private void ReadyAll(Seat[] seats)
-		{
-			int[] dealt = seats.Select(s => s.Inbox.All(m => m.Code == Code(GameProtocolMessageCodes.DistributeCards)).Count).ToArray();
-			foreach (Seat seat in seats)
-			{
-				seat.Table.SendMessage(factory.CreateCommandMessageReadyToPlay(seat.Id));
-				Details(seat);
-			}
-			for (int i = 0; i < seats.Length; i++)
-			{
-				Seat seat = seats[i];
-				Details(seat);
-				List<IMessage> hands = seat.Inbox.All(m => m.Code == Code(GameProtocolMessageCodes.DistributeCards));
-				Assert.Equal(dealt[i] + 1, hands.Count);
-				seat.Hand = Cards(hands.Last().Body);
-				Assert.Equal(11, seat.Hand.Count);
-			}
-		}
-
-		private Seat InTurn(Seat[] seats)
-		{
-			string body = Last(seats[0], GameProtocolMessageCodes.PlayerTurnedFor).Body;
-			return seats.Single(s => body.Contains(s.Id.ToString("N")));
-		}
-
-		private Card Draw(Seat seat)
-		{
-			Card card = Cards("<cs id=\"" + Guid.NewGuid().ToString("N") + "\" ist=\"False\" isot=\"False\" bt=\"0\" sc=\"0\">" +
-				Card.RegularExpression.Match(Ask(seat, factory.CreateCommandMessageTakeCardFromStack(seat.Id)).Body).Value + "</cs>")[0];
-			seat.Hand.Add(card);
-			return card;
-		}
-
-		private void Discard(Seat seat, Card card)
-		{
-			seat.Table.SendMessage(factory.CreateCommandMessageDiscardCard(seat.Id, card));
-			seat.Hand.RemoveAll(c => c.ObjectKey == card.ObjectKey);
-			Details(seat);
 		}
 
 		/// <summary>
@@ -173,36 +39,9 @@ namespace VelveMex.GameManagement.Tests
 			return set.Score;
 		}
 
-		/// <summary>
-		/// Burraco points: 3 to 7 give 5, 8 to King 10, Ace 15, 2 20, jolly 30.
-		/// </summary>
-		private static int Points(IEnumerable<Card> cards)
-		{
-			return cards.Sum(c => c.CardValue == CardValue.Jolly ? 30 : c.CardValue == CardValue.Two ? 20 : c.CardValue == CardValue.Ace ? 15 : c.CardValue <= CardValue.Seven ? 5 : 10);
-		}
-
-		/// <summary>
-		/// Nord-Sud's and Est-Ovest's score tables as a set or match end tells them.
-		/// </summary>
-		private static ScoreTable[] Scores(IMessage message)
-		{
-			ScoreTable ns = new ScoreTable(), eo = new ScoreTable();
-			ns.Deserialize(message.Body);
-			eo.Deserialize(message.Body.Substring(message.Body.IndexOf("<eo>")));
-			return new[] { ns, eo };
-		}
-
 		private static bool NordSud(Seat seat)
 		{
 			return seat.Position == OnTablePosition.Nord || seat.Position == OnTablePosition.Sud;
-		}
-
-		private void Close(Seat[] seats)
-		{
-			foreach (Seat seat in seats)
-			{
-				seat.Client.Disconnect();
-			}
 		}
 
 		[Fact]

@@ -328,5 +328,25 @@ namespace VelveMex.GameManagement.Gateways
 				conn.Close();
 			}
 		}
+
+		/// <summary>
+		/// Cancella le partite abbandonate che puntano alla partita indicata (la partita è finita).
+		/// </summary>
+		public void ClearLeavedMatches(Guid matchGuid)
+		{
+			MySqlConnection conn = new MySqlConnection(connectionString);
+			MySqlCommand cmd = new MySqlCommand("DELETE FROM " + LeavedMatch_TableName + " WHERE MatchGuid = ?MatchGuid", conn);
+			cmd.Parameters.Add("?MatchGuid", MySqlDbType.VarChar, 36).Value = matchGuid.ToString();
+
+			try
+			{
+				conn.Open();
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				conn.Close();
+			}
+		}
 	}
 }

@@ -816,6 +816,7 @@ namespace VelveMex.GameManagement.Server
                             if (!this.abandonedPlayers.ContainsKey(key))
                             {
                                 this.abandonedPlayers.Add(key, leavedPlayer.TablePosition);
+                                new MatchDataGateway().SetLeavedMatch(leavedPlayer.Username, this.MatchId, (int)leavedPlayer.TablePosition);
                             }
                             if (this.currentPoll != null)
                             {
@@ -1308,6 +1309,7 @@ namespace VelveMex.GameManagement.Server
                                 {
                                     this.SaveMatchModel();
                                     this.MatchStatus = MatchStatus.Completed;
+                                    new MatchDataGateway().ClearLeavedMatches(this.MatchId);
                                     newMessage = this.messageFactory.CreateEventMessageSuspensionRequestAllowed();
                                     this.session.SendMessageToAll(newMessage);
                                 }
@@ -1362,6 +1364,7 @@ namespace VelveMex.GameManagement.Server
                                         this.abandonTimer.Enabled = false;
                                         this.abandonTimer.Stop();
                                         this.MatchStatus = MatchStatus.Completed;
+                                        new MatchDataGateway().ClearLeavedMatches(this.MatchId);
                                         if (this.CurrentSet >= 3)
                                         {
                                             this.ComputeFinalScore(this.sideInTurn, false);
@@ -1637,6 +1640,7 @@ namespace VelveMex.GameManagement.Server
                 if (this.NordSudScore >= ServerMatch.FINAL_SCORE || this.EstOvestScore >= ServerMatch.FINAL_SCORE)
                 {
                     this.MatchStatus = MatchStatus.Completed;
+                    new MatchDataGateway().ClearLeavedMatches(this.MatchId);
                     IMessage newMessage = this.messageFactory.CreateEventMessageMatchFinished(this.nordSudScoreTable, this.estOvestScoreTable);
                     this.session.SendMessageToAll(newMessage);
                     MatchEventArgs me = new MatchEventArgs(this.MatchId, this.MatchName);
@@ -1661,6 +1665,7 @@ namespace VelveMex.GameManagement.Server
                 if (this.currentSet >= this.numberOfSets)
                 {
                     this.MatchStatus = MatchStatus.Completed;
+                    new MatchDataGateway().ClearLeavedMatches(this.MatchId);
                     IMessage newMessage = this.messageFactory.CreateEventMessageMatchFinished(this.nordSudScoreTable, this.estOvestScoreTable);
                     this.session.SendMessageToAll(newMessage);
                     MatchEventArgs me = new MatchEventArgs(this.MatchId, this.MatchName);
@@ -2214,6 +2219,7 @@ namespace VelveMex.GameManagement.Server
                 if (allowPlayer)
                 {
                     this.abandonedPlayers.Remove(username);
+                    new MatchDataGateway().ClearLeavedMatch(player.Username);
                     if (player.Role == UserRole.Admin)
                     {
                         PlayerDataGateway.RemoveGuestAbbandon(player.Username);
