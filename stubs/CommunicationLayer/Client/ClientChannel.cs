@@ -6,27 +6,90 @@ using System.Collections.Generic;
 
 namespace VelveMex.CommunicationLayer.Client
 {
-	public class ClientChannel : IChannel
+	/// <summary>
+	/// What a channel and a session share on the client: their members, as the server tells them,
+	/// and their messages.
+	/// </summary>
+	public abstract class ClientGroup
 	{
-		readonly ClientChannelContainer container;
-		internal readonly Dictionary<Guid, ClientSession> sessions = new Dictionary<Guid, ClientSession>();
+		protected readonly ClientChannelContainer container;
 		readonly Dictionary<Guid, ClientUser> members = new Dictionary<Guid, ClientUser>();
 
-		internal ClientChannel(ClientChannelContainer container, Guid channelId, string channelName)
+		protected ClientGroup(ClientChannelContainer container, Guid uniqueId)
 		{
 			this.container = container;
+			UniqueId = uniqueId;
+		}
+
+		public Guid UniqueId { get; private set; }
+
+		public event MessageEventHandler CommandMessageReceived;
+		public event MessageEventHandler DocumentMessageReceived;
+		public event MessageEventHandler EventMessageReceived;
+		public event MessageEventHandler ErrorMessageReceived;
+
+		/// <summary>Asks the server for the members (on the reader thread: the ones known here).</summary>
+		public UserCollection GetUsers()
+		{
+			return container.ListUsers(UniqueId, members);
+		}
+
+		/// <summary>Sends to the server's channel or session (an empty ContainerId becomes its id).</summary>
+		public void SendMessage(IMessage message)
+		{
+			container.Send(Wire.FromMessage(message, UniqueId));
+		}
+
+		public IMessage ReceiveMessageByCorrelationId(Guid correlationId)
+		{
+			return container.ReceiveMessageByCorrelationId(correlationId);
+		}
+
+		internal void Raise(IMessage message)
+		{
+			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
+		}
+
+		protected void AddMember(ClientUser user, UserEventHandler handler)
+		{
+			lock (container.sync)
+			{
+				if (members.ContainsKey(user.UserId))
+					return;
+				members[user.UserId] = user;
+			}
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+
+		protected void RemoveMember(Guid userId, UserEventHandler handler)
+		{
+			ClientUser user;
+			lock (container.sync)
+			{
+				if (!members.TryGetValue(userId, out user))
+					return;
+				members.Remove(userId);
+			}
+			if (handler != null)
+				handler(this, new UserEventArgs(user));
+		}
+	}
+
+	public class ClientChannel : ClientGroup, IChannel
+	{
+		internal readonly Dictionary<Guid, ClientSession> sessions = new Dictionary<Guid, ClientSession>();
+
+		internal ClientChannel(ClientChannelContainer container, Guid channelId, string channelName)
+			: base(container, channelId)
+		{
 			ChannelId = channelId;
 			ChannelName = channelName;
 		}
 
 		public Guid ChannelId { get; private set; }
 		public string ChannelName { get; private set; }
-		public Guid UniqueId { get { return ChannelId; } }
 
-		public event MessageEventHandler CommandMessageReceived;
-		public event MessageEventHandler DocumentMessageReceived;
-		public event MessageEventHandler EventMessageReceived;
-		public event MessageEventHandler ErrorMessageReceived;
 		public event UserEventHandler UserJoinedChannel;
 		public event UserEventHandler UserLeavedChannel;
 		public event SessionEventHandler SessionCreated;
@@ -98,59 +161,20 @@ namespace VelveMex.CommunicationLayer.Client
 			return result;
 		}
 
-		/// <summary>Asks the server for the room's members (on the reader thread: the ones known here).</summary>
-		public UserCollection GetUsers()
-		{
-			return container.ListUsers(ChannelId, members);
-		}
-
-		/// <summary>Sends to the server's channel (an empty ContainerId becomes the channel id).</summary>
-		public void SendMessage(IMessage message)
-		{
-			container.Send(Wire.FromMessage(message, ChannelId));
-		}
-
-		public IMessage ReceiveMessageByCorrelationId(Guid correlationId)
-		{
-			return container.ReceiveMessageByCorrelationId(correlationId);
-		}
-
 		/// <summary>Forgets the channel here; the server's channel stays.</summary>
 		public void Destroy()
 		{
 			container.Forget(this);
 		}
 
-		internal void Raise(IMessage message)
-		{
-			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
-		}
-
 		internal void OnUserJoined(ClientUser user)
 		{
-			lock (container.sync)
-			{
-				if (members.ContainsKey(user.UserId))
-					return;
-				members[user.UserId] = user;
-			}
-			UserEventHandler handler = UserJoinedChannel;
-			if (handler != null)
-				handler(this, new UserEventArgs(user));
+			AddMember(user, UserJoinedChannel);
 		}
 
 		internal void OnUserLeft(Guid userId)
 		{
-			ClientUser user;
-			lock (container.sync)
-			{
-				if (!members.TryGetValue(userId, out user))
-					return;
-				members.Remove(userId);
-			}
-			UserEventHandler handler = UserLeavedChannel;
-			if (handler != null)
-				handler(this, new UserEventArgs(user));
+			RemoveMember(userId, UserLeavedChannel);
 		}
 
 		/// <summary>The session is registered before SessionCreated is raised.</summary>
@@ -194,14 +218,11 @@ namespace VelveMex.CommunicationLayer.Client
 		}
 	}
 
-	public class ClientSession : ISession
+	public class ClientSession : ClientGroup, ISession
 	{
-		readonly ClientChannelContainer container;
-		readonly Dictionary<Guid, ClientUser> members = new Dictionary<Guid, ClientUser>();
-
 		internal ClientSession(ClientChannelContainer container, ClientChannel channel, Guid sessionId, string sessionName, string sessionMetadata)
+			: base(container, sessionId)
 		{
-			this.container = container;
 			Channel = channel;
 			SessionId = sessionId;
 			SessionName = sessionName;
@@ -212,12 +233,7 @@ namespace VelveMex.CommunicationLayer.Client
 		public Guid SessionId { get; private set; }
 		public string SessionName { get; private set; }
 		public string SessionMetadata { get; private set; }
-		public Guid UniqueId { get { return SessionId; } }
 
-		public event MessageEventHandler CommandMessageReceived;
-		public event MessageEventHandler DocumentMessageReceived;
-		public event MessageEventHandler EventMessageReceived;
-		public event MessageEventHandler ErrorMessageReceived;
 		public event UserEventHandler UserJoinedSession;
 		public event UserEventHandler UserLeavedSession;
 
@@ -232,59 +248,20 @@ namespace VelveMex.CommunicationLayer.Client
 			container.Send("LEAVES", Wire.Id(SessionId));
 		}
 
-		/// <summary>Asks the server for the session's members (on the reader thread: the ones known here).</summary>
-		public UserCollection GetUsers()
-		{
-			return container.ListUsers(SessionId, members);
-		}
-
-		/// <summary>Sends to the server's session (an empty ContainerId becomes the session id).</summary>
-		public void SendMessage(IMessage message)
-		{
-			container.Send(Wire.FromMessage(message, SessionId));
-		}
-
-		public IMessage ReceiveMessageByCorrelationId(Guid correlationId)
-		{
-			return container.ReceiveMessageByCorrelationId(correlationId);
-		}
-
 		/// <summary>Forgets the session here; the server's session stays.</summary>
 		public void Destroy()
 		{
 			Channel.Forget(this);
 		}
 
-		internal void Raise(IMessage message)
-		{
-			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
-		}
-
 		internal void OnUserJoined(ClientUser user)
 		{
-			lock (container.sync)
-			{
-				if (members.ContainsKey(user.UserId))
-					return;
-				members[user.UserId] = user;
-			}
-			UserEventHandler handler = UserJoinedSession;
-			if (handler != null)
-				handler(this, new UserEventArgs(user));
+			AddMember(user, UserJoinedSession);
 		}
 
 		internal void OnUserLeft(Guid userId)
 		{
-			ClientUser user;
-			lock (container.sync)
-			{
-				if (!members.TryGetValue(userId, out user))
-					return;
-				members.Remove(userId);
-			}
-			UserEventHandler handler = UserLeavedSession;
-			if (handler != null)
-				handler(this, new UserEventArgs(user));
+			RemoveMember(userId, UserLeavedSession);
 		}
 	}
 }

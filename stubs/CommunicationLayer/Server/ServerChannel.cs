@@ -6,27 +6,115 @@ using System.Collections.Generic;
 
 namespace VelveMex.CommunicationLayer.Server
 {
-	public class ServerChannel : IChannel
+	/// <summary>
+	/// What a channel and a session share: their members, their messages, and joining and leaving
+	/// (the server event is raised, then the members concerned are told).
+	/// </summary>
+	public abstract class ServerGroup
 	{
-		readonly ServerChannelContainer container;
-		internal readonly Dictionary<Guid, ServerSession> sessions = new Dictionary<Guid, ServerSession>();
+		protected readonly ServerChannelContainer container;
 		internal readonly Dictionary<Guid, string> members = new Dictionary<Guid, string>();
 
-		internal ServerChannel(ServerChannelContainer container, Guid channelId, string channelName)
+		protected ServerGroup(ServerChannelContainer container, Guid uniqueId)
 		{
 			this.container = container;
+			UniqueId = uniqueId;
+		}
+
+		public Guid UniqueId { get; private set; }
+
+		public event MessageEventHandler CommandMessageReceived;
+		public event MessageEventHandler DocumentMessageReceived;
+		public event MessageEventHandler EventMessageReceived;
+		public event MessageEventHandler ErrorMessageReceived;
+
+		/// <summary>
+		/// The joining user first gets the other members (and what tellJoiner sends), then every
+		/// member (the joiner too) is told of the join with the given frame.
+		/// </summary>
+		protected void Join(Guid userId, string username, UserEventHandler handler, string frame, Action<ServerUser> tellJoiner)
+		{
+			List<KeyValuePair<Guid, string>> others;
+			lock (container.sync)
+			{
+				if (members.ContainsKey(userId))
+					return;
+				others = new List<KeyValuePair<Guid, string>>(members);
+				members[userId] = username;
+			}
+
+			UserEventArgs e = container.ArgsFor(userId, username);
+			if (handler != null)
+				handler(this, e);
+
+			ServerUser joiner = container.FindUser(userId);
+			if (joiner != null)
+			{
+				foreach (KeyValuePair<Guid, string> other in others)
+					joiner.Send(frame, Wire.Id(UniqueId), Wire.Id(other.Key), other.Value, container.MetadataOf(other.Key));
+				if (tellJoiner != null)
+					tellJoiner(joiner);
+			}
+			container.SendTo(Members(), frame, Wire.Id(UniqueId), Wire.Id(userId), e.Username, e.UserMetadata);
+		}
+
+		/// <summary>The leave event carries the user's Role, IsAdmin and IsHiddenObserver.</summary>
+		protected void Leave(Guid userId, UserEventHandler handler, string frame)
+		{
+			string username;
+			lock (container.sync)
+			{
+				if (!members.TryGetValue(userId, out username))
+					return;
+				members.Remove(userId);
+			}
+
+			if (handler != null)
+				handler(this, container.ArgsFor(userId, username));
+
+			List<Guid> recipients = Members();
+			recipients.Add(userId);
+			container.SendTo(recipients, frame, Wire.Id(UniqueId), Wire.Id(userId), username);
+		}
+
+		/// <summary>Sends to the message's DestinationId.</summary>
+		public void SendMessage(IMessage message)
+		{
+			container.SendTo(new List<Guid> { message.DestinationId }, Wire.FromMessage(message, UniqueId));
+		}
+
+		/// <summary>Sends to every member.</summary>
+		public void SendMessageToAll(IMessage message)
+		{
+			container.SendTo(Members(), Wire.FromMessage(message, UniqueId));
+		}
+
+		internal List<Guid> Members()
+		{
+			lock (container.sync)
+				return new List<Guid>(members.Keys);
+		}
+
+		internal void Raise(IMessage message)
+		{
+			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
+		}
+	}
+
+	public class ServerChannel : ServerGroup, IChannel
+	{
+		internal readonly Dictionary<Guid, ServerSession> sessions = new Dictionary<Guid, ServerSession>();
+
+		internal ServerChannel(ServerChannelContainer container, Guid channelId, string channelName)
+			: base(container, channelId)
+		{
 			ChannelId = channelId;
 			ChannelName = channelName;
 		}
 
 		public Guid ChannelId { get; private set; }
 		public string ChannelName { get; private set; }
-		public Guid UniqueId { get { return ChannelId; } }
 
-		public event MessageEventHandler CommandMessageReceived;
-		public event MessageEventHandler DocumentMessageReceived;
-		public event MessageEventHandler EventMessageReceived;
-		public event MessageEventHandler ErrorMessageReceived;
 		public event UserEventHandler UserJoinedChannel;
 		public event UserEventHandler UserLeavedChannel;
 		public event SessionEventHandler SessionCreated;
@@ -102,68 +190,22 @@ namespace VelveMex.CommunicationLayer.Server
 			container.SendTo(recipients, "SDESTROYED", Wire.Id(ChannelId), Wire.Id(sessionId));
 		}
 
-		/// <summary>
-		/// The joining user first gets the room's other members and its sessions, then every member
-		/// (the joiner too) is told of the join.
-		/// </summary>
+		/// <summary>The joining user also gets the room's sessions.</summary>
 		public void JoinChannel(Guid userId, string username)
 		{
-			List<KeyValuePair<Guid, string>> others;
-			List<ServerSession> current;
-			lock (container.sync)
+			Join(userId, username, UserJoinedChannel, "CJOINED", joiner =>
 			{
-				if (members.ContainsKey(userId))
-					return;
-				others = new List<KeyValuePair<Guid, string>>(members);
-				current = new List<ServerSession>(sessions.Values);
-				members[userId] = username;
-			}
-
-			UserEventArgs e = container.ArgsFor(userId, username);
-			UserEventHandler handler = UserJoinedChannel;
-			if (handler != null)
-				handler(this, e);
-
-			ServerUser joiner = container.FindUser(userId);
-			if (joiner != null)
-			{
-				foreach (KeyValuePair<Guid, string> other in others)
-					joiner.Send("CJOINED", Wire.Id(ChannelId), Wire.Id(other.Key), other.Value, container.MetadataOf(other.Key));
+				List<ServerSession> current;
+				lock (container.sync)
+					current = new List<ServerSession>(sessions.Values);
 				foreach (ServerSession session in current)
 					joiner.Send("SCREATED", Wire.Id(ChannelId), Wire.Id(session.SessionId), session.SessionName, session.SessionMetadata);
-			}
-			container.SendTo(Members(), "CJOINED", Wire.Id(ChannelId), Wire.Id(userId), e.Username, e.UserMetadata);
+			});
 		}
 
 		public void LeaveChannel(Guid userId)
 		{
-			string username;
-			lock (container.sync)
-			{
-				if (!members.TryGetValue(userId, out username))
-					return;
-				members.Remove(userId);
-			}
-
-			UserEventHandler handler = UserLeavedChannel;
-			if (handler != null)
-				handler(this, container.ArgsFor(userId, username));
-
-			List<Guid> recipients = Members();
-			recipients.Add(userId);
-			container.SendTo(recipients, "CLEFT", Wire.Id(ChannelId), Wire.Id(userId), username);
-		}
-
-		/// <summary>Sends to the message's DestinationId.</summary>
-		public void SendMessage(IMessage message)
-		{
-			container.SendTo(new List<Guid> { message.DestinationId }, Wire.FromMessage(message, ChannelId));
-		}
-
-		/// <summary>Sends to every member of the channel.</summary>
-		public void SendMessageToAll(IMessage message)
-		{
-			container.SendTo(Members(), Wire.FromMessage(message, ChannelId));
+			Leave(userId, UserLeavedChannel, "CLEFT");
 		}
 
 		/// <summary>Removes the channel from its container, if it is still there.</summary>
@@ -171,27 +213,13 @@ namespace VelveMex.CommunicationLayer.Server
 		{
 			container.DestroyChannel(ChannelId);
 		}
-
-		internal List<Guid> Members()
-		{
-			lock (container.sync)
-				return new List<Guid>(members.Keys);
-		}
-
-		internal void Raise(IMessage message)
-		{
-			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
-		}
 	}
 
-	public class ServerSession : ISession
+	public class ServerSession : ServerGroup, ISession
 	{
-		readonly ServerChannelContainer container;
-		internal readonly Dictionary<Guid, string> members = new Dictionary<Guid, string>();
-
 		internal ServerSession(ServerChannelContainer container, ServerChannel channel, Guid sessionId, string sessionName, string sessionMetadata)
+			: base(container, sessionId)
 		{
-			this.container = container;
 			Channel = channel;
 			SessionId = sessionId;
 			SessionName = sessionName;
@@ -202,84 +230,24 @@ namespace VelveMex.CommunicationLayer.Server
 		public Guid SessionId { get; private set; }
 		public string SessionName { get; private set; }
 		public string SessionMetadata { get; private set; }
-		public Guid UniqueId { get { return SessionId; } }
 
-		public event MessageEventHandler CommandMessageReceived;
-		public event MessageEventHandler DocumentMessageReceived;
-		public event MessageEventHandler EventMessageReceived;
-		public event MessageEventHandler ErrorMessageReceived;
 		public event UserEventHandler UserJoinedSession;
 		public event UserEventHandler UserLeavedSession;
 
-		/// <summary>The joining user first gets the session's other members, then every member is told.</summary>
 		public void JoinSession(Guid userId, string username)
 		{
-			List<KeyValuePair<Guid, string>> others;
-			lock (container.sync)
-			{
-				if (members.ContainsKey(userId))
-					return;
-				others = new List<KeyValuePair<Guid, string>>(members);
-				members[userId] = username;
-			}
-
-			UserEventArgs e = container.ArgsFor(userId, username);
-			UserEventHandler handler = UserJoinedSession;
-			if (handler != null)
-				handler(this, e);
-
-			ServerUser joiner = container.FindUser(userId);
-			if (joiner != null)
-				foreach (KeyValuePair<Guid, string> other in others)
-					joiner.Send("SJOINED", Wire.Id(SessionId), Wire.Id(other.Key), other.Value, container.MetadataOf(other.Key));
-			container.SendTo(Members(), "SJOINED", Wire.Id(SessionId), Wire.Id(userId), e.Username, e.UserMetadata);
+			Join(userId, username, UserJoinedSession, "SJOINED", null);
 		}
 
-		/// <summary>The leave event carries the user's Role, IsAdmin and IsHiddenObserver.</summary>
 		public void LeaveSession(Guid userId)
 		{
-			string username;
-			lock (container.sync)
-			{
-				if (!members.TryGetValue(userId, out username))
-					return;
-				members.Remove(userId);
-			}
-
-			UserEventHandler handler = UserLeavedSession;
-			if (handler != null)
-				handler(this, container.ArgsFor(userId, username));
-
-			List<Guid> recipients = Members();
-			recipients.Add(userId);
-			container.SendTo(recipients, "SLEFT", Wire.Id(SessionId), Wire.Id(userId), username);
-		}
-
-		public void SendMessage(IMessage message)
-		{
-			container.SendTo(new List<Guid> { message.DestinationId }, Wire.FromMessage(message, SessionId));
-		}
-
-		public void SendMessageToAll(IMessage message)
-		{
-			container.SendTo(Members(), Wire.FromMessage(message, SessionId));
+			Leave(userId, UserLeavedSession, "SLEFT");
 		}
 
 		/// <summary>Destroys the session in its channel, if it is still there.</summary>
 		public void Destroy()
 		{
 			Channel.DestroySession(SessionId);
-		}
-
-		internal List<Guid> Members()
-		{
-			lock (container.sync)
-				return new List<Guid>(members.Keys);
-		}
-
-		internal void Raise(IMessage message)
-		{
-			Wire.Raise(message, this, CommandMessageReceived, DocumentMessageReceived, EventMessageReceived, ErrorMessageReceived);
 		}
 	}
 }
