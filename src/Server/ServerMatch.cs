@@ -729,6 +729,7 @@ namespace VelveMex.GameManagement.Server
                 this.abandonTimer.Stop();
                 this.abandonTimer.Dispose();
             }
+            new MatchDataGateway().ClearLeavedMatches(this.MatchId);
 		}
 		/// <summary>
 		/// restituisce i dettagli del match corrente in formato XML
