@@ -787,9 +787,8 @@ namespace VelveMex.GameManagement.Server
                         {
                             ServerPlayer player = (ServerPlayer)players.GetPlayerByUsername(Partecipanti[i].Username);
 										// A participant counts as missing if absent from the
-										// Torneo room, or present but already playing, observing,
-										// or not in a match.
-										if (player.IsPlaying || player.IsObserver || player.PlayerMatchStatus == PlayerMatchStatus.NotSet)
+										// Torneo room, or present but already playing or observing.
+										if (player.IsPlaying || player.IsObserver)
                             {
                                 NotOnTable = NotOnTable + Partecipanti[i].Username + ",";
                                 WarningMatch = true;
