@@ -755,8 +755,8 @@ namespace VelveMex.GameManagement.Server
 
             else
             {
-                // Assumes a channel named "Torneo" exists; it is not among the default channels
-                // created here.
+                // The channel named "Torneo" is not among the default channels created here: the
+                // start (GameServer) creates it.
                 ServerMatchChannel TorneoMatch = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
                 if (turni[0].TurnoConcluso == Turno.TurnoStato.INCORSO)
                 {
