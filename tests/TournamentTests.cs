@@ -28,8 +28,8 @@ namespace VelveMex.GameManagement.Tests
 		private static int AddTorneo(int stato, int setType, int durataTurno, int numeroTurni)
 		{
 			int id = Convert.ToInt32(Db.Scalar("INSERT INTO torneo (Nome, Stato, NMT, DurataTurno, NumeroTurni) VALUES (?n, ?s, 0, ?d, ?t); " +
-				"INSERT INTO torneo_nmt (NMTID, Descrizione, MatchSetType) VALUES (LAST_INSERT_ID(), ?n, ?m); " +
-				"UPDATE torneo SET NMT = TorneoID WHERE TorneoID = LAST_INSERT_ID(); SELECT LAST_INSERT_ID();",
+				"INSERT INTO torneo_nmt (NMTID, Descrizione, MatchSetType) VALUES (1000000 + LAST_INSERT_ID(), ?n, ?m); " +
+				"UPDATE torneo SET NMT = 1000000 + TorneoID WHERE TorneoID = LAST_INSERT_ID(); SELECT LAST_INSERT_ID();",
 				"?n", Db.NewName("torneo"), "?s", stato, "?d", durataTurno, "?t", numeroTurni, "?m", setType));
 			Db.Scalar("INSERT INTO torneo_vp (TorneoID, DifferenzaMin, DifferenzaMax, VP) VALUES (?t, 0, 0, 10), (?t, 1, 100, 12), (?t, 101, 300, 15), (?t, 301, NULL, 20)", "?t", id);
 			return id;

@@ -576,8 +576,11 @@ namespace VelveMex.GameManagement.Server
 
             durataTurno = torneo.DurataTurno;
 
-            // A new timer is created on every call, ticking every 1000 ms with AutoReset. For
-            // example, a DurataTurno of 3600 closes the round after 3600 ticks.
+            // A new timer is created on every call, ticking every 1000 ms with AutoReset; the
+            // previous one is stopped, or it would keep marking last turns every second (its
+            // handler stops only the current timer). For example, a DurataTurno of 3600 closes
+            // the round after 3600 ticks.
+            if (turnoTimer != null) turnoTimer.Stop();
             turnoTimer = new System.Timers.Timer();
             turnoTimer.Interval = 1000;
             turnoTimer.Enabled = false;
