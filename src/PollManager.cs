@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace VelveMex.GameManagement
@@ -48,6 +49,7 @@ namespace VelveMex.GameManagement
         private int defaultResponse;
         private int requiredResponses;
         private int receivedResponses;
+        private List<Guid> voters = new List<Guid>();
 
         public int RequiredResponses
         {
@@ -95,6 +97,18 @@ namespace VelveMex.GameManagement
                 {
                     pollResponses[responseCode]++;
                 }
+            }
+        }
+
+        /// <summary>
+        /// A voter's response counts once: a second response from the same voter is ignored.
+        /// </summary>
+        public void AddResponse(Guid voterId, int responseCode)
+        {
+            if (!voters.Contains(voterId))
+            {
+                voters.Add(voterId);
+                AddResponse(responseCode);
             }
         }
 
@@ -150,12 +164,10 @@ namespace VelveMex.GameManagement
                 }
                 else if (pair.Value == pollWinner.Value)
                 {
-                    // On a tie the default response wins, whatever the dictionary order. For
-                    // example, with votes {1:2, 3:2} and default 3, the result is 3.
-                    if (pair.Key == this.defaultResponse)
-                    {
-                        pollWinner = new KeyValuePair<int, int>(pair.Key, pair.Value);
-                    }
+                    // On a tie the default response wins, whatever the dictionary order and even
+                    // with fewer votes of its own. For example, with votes {1:2, 3:2} and default 3,
+                    // the result is 3; with votes {0:1, 1:0, 3:1} and default 1, it is 1.
+                    pollWinner = new KeyValuePair<int, int>(this.defaultResponse, pair.Value);
                 }
             }
             

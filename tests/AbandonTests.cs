@@ -176,7 +176,15 @@ namespace VelveMex.GameManagement.Tests
 			Assert.Contains("<allowed>False</allowed>", Outcome(asks, GameProtocolMessageCodes.AbandonRequest, 0));
 
 			asks.Table.SendMessage(factory.CreateCommandMessageAbandonRequest(asks.Id));
-			foreach (Seat s in others)
+			// One player answering three times is one answer: the poll waits for the others.
+			Poll(others[0], 1);
+			for (int i = 0; i < 3; i++)
+			{
+				Answer(others[0], ResponseTypes.AbandonConfirmedRequest);
+			}
+			Details(asks);
+			Assert.Single(asks.Inbox.All(m => m.Code == Code(GameProtocolMessageCodes.AbandonRequest) && m.MessageType == MessageTypes.Document));
+			foreach (Seat s in others.Skip(1))
 			{
 				Poll(s, 1);
 				Answer(s, ResponseTypes.AbandonConfirmedRequest);
@@ -207,7 +215,7 @@ namespace VelveMex.GameManagement.Tests
 			second.Hand.RemoveRange(0, 4);
 			ServerMatch table = Table(first);
 			string before = Ask(first, factory.CreateCommandMessageGetMatchDetailsForObserver()).Body;
-			string stack = Ask(first, factory.CreateCommandMessageGetAllCardStack()).Body;
+			string stack = table.PlayingCardStack.Serialize();
 
 			first.Table.SendMessage(factory.CreateCommandMessageSuspensionRequest(first.Id));
 			Assert.Contains("<rs id=\"6\"", Poll(second, 0).Body);
@@ -232,12 +240,53 @@ namespace VelveMex.GameManagement.Tests
 				Assert.Equal(Keys(seat.Hand), Keys(TakeCards(seat)));
 			}
 			Assert.Equal(before, Ask(first, factory.CreateCommandMessageGetMatchDetailsForObserver()).Body);
-			Assert.Equal(stack, Ask(first, factory.CreateCommandMessageGetAllCardStack()).Body);
 			ServerMatch resumed = Table(first);
+			Assert.Equal(stack, resumed.PlayingCardStack.Serialize());
 			Assert.Equal(table.MatchID, resumed.MatchID);
 			Assert.Equal(Keys(table.TopPozzetto.ListOfPlayingCards.Cast<Card>()), Keys(resumed.TopPozzetto.ListOfPlayingCards.Cast<Card>()));
 			Assert.Equal(Keys(table.BottomPozzetto.ListOfPlayingCards.Cast<Card>()), Keys(resumed.BottomPozzetto.ListOfPlayingCards.Cast<Card>()));
 			Close(seats);
+		}
+
+		[Fact]
+		public void ASuspensionThatCannotBeSavedLeavesTheMatchRunning()
+		{
+			Seat[] seats = Open(MatchType.TwoPlayer, MatchSetType.UnSet, OnTablePosition.Nord, OnTablePosition.Est);
+			ReadyAll(seats);
+			ServerMatch table = Table(seats[0]);
+			string trigger = Db.NewName("nosave");
+			// The database refuses to store this table.
+			Db.Scalar("CREATE TRIGGER " + trigger + " BEFORE INSERT ON `match` FOR EACH ROW SET NEW.MatchType = IF(NEW.MatchName = ?n, NULL, NEW.MatchType)", "?n", table.MatchName);
+			try
+			{
+				seats[0].Table.SendMessage(factory.CreateCommandMessageSuspensionRequest(seats[0].Id));
+				Poll(seats[1], 0);
+				Answer(seats[1], ResponseTypes.SuspensionConfirmedRequest);
+				Outcome(seats[0], GameProtocolMessageCodes.SuspensionRequest, 0);
+				Assert.Contains(" ss=\"" + (int)MatchStatus.Started + "\"", Details(seats[1]));
+				Assert.Empty(seats[1].Inbox.All(m => m.Code == Code(GameProtocolMessageCodes.SuspensionRequestAllowed)));
+				Assert.Equal(0, table.MatchID);
+			}
+			finally
+			{
+				Db.Scalar("DROP TRIGGER " + trigger);
+			}
+			Close(seats);
+		}
+
+		[Fact]
+		public void ATableTheRoomDestroysForgetsItsLeaver()
+		{
+			Seat[] seats = Open(MatchType.TwoPlayer, MatchSetType.UnSet, OnTablePosition.Nord, OnTablePosition.Est);
+			ReadyAll(seats);
+			ServerMatch table = Table(seats[1]);
+			seats[0].Client.Disconnect();
+			GameServerFixture.WaitFor(() => Leaved(seats[0].Username) != null);
+
+			Room.DestroyMatch(table.MatchId);
+			Assert.Null(Room.GetMatchById(table.MatchId));
+			Assert.Null(Leaved(seats[0].Username));
+			Close(new[] { seats[1] });
 		}
 
 		[Fact]

@@ -148,10 +148,10 @@ namespace VelveMex.GameManagement.Tests
 		}
 
 		[Fact]
-		public void MatchDetailsRoundTripDayFirstUnderItalianCulture()
+		public void MatchDetailsRoundTripDayFirstWhateverTheCulture()
 		{
 			CultureInfo previous = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("it-IT");
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 			try
 			{
 				MatchDetails details = new MatchDetails();
@@ -161,16 +161,19 @@ namespace VelveMex.GameManagement.Tests
 				details.SetType = MatchSetType.DueSet;
 				details.Date = new DateTime(2026, 3, 25, 21, 5, 9);
 				details.PlayerPosition = OnTablePosition.Est;
-				details.PlayerNames = new[] { "anna", "bruno", "carla", "dario" };
+				details.PlayerNames = new[] { "anna", "bruno", null, "dario" };
 
+				string text = details.Serialize();
+				Assert.Contains(" dt=\"25/03/2026 21:05:09\"", text);
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
 				MatchDetails copy = new MatchDetails();
-				copy.Deserialize(details.Serialize());
+				copy.Deserialize(text);
 				Assert.Equal(42, copy.ID);
 				Assert.Equal("Tavolo", copy.Name);
 				Assert.Equal(details.Date, copy.Date);
 				Assert.Equal(MatchSetType.DueSet, copy.SetType);
 				Assert.Equal(OnTablePosition.Est, copy.PlayerPosition);
-				Assert.Equal(details.PlayerNames, copy.PlayerNames);
+				Assert.Equal(new[] { "anna", "bruno", "", "dario" }, copy.PlayerNames);
 			}
 			finally
 			{
@@ -200,6 +203,12 @@ namespace VelveMex.GameManagement.Tests
 			tie.AddResponse(PollManager.POLL_WAITRETURN);
 			tie.AddResponse(PollManager.POLL_CLOSEMATCH);
 			Assert.Equal(PollManager.POLL_CLOSEMATCH, tie.GetWinnerResponseCode());
+
+			// A tie of two other responses also goes to the default, which has no vote.
+			PollManager others = new PollManager(allowed, PollManager.POLL_CLOSEMATCH, 2);
+			others.AddResponse(PollManager.POLL_WAITRETURN);
+			others.AddResponse(PollManager.POLL_ALLOWANOTHER);
+			Assert.Equal(PollManager.POLL_CLOSEMATCH, others.GetWinnerResponseCode());
 		}
 	}
 }

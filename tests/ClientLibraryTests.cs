@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using VelveMex.CommunicationLayer;
 using VelveMex.GameManagement.Client;
 using VelveMex.GameManagement.Gateways;
@@ -115,6 +116,13 @@ namespace VelveMex.GameManagement.Tests
 			Assert.Equal(MatchType.FourPlayer, seen.MatchType);
 			Assert.Equal(MatchSetType.TreSet, seen.MatchSetType);
 			Assert.Equal(MatchType.FourPlayer, ServerRoom("Azzurra").GetMatchById(id).MatchType);
+
+			// A tournament table carries its tournament, challenge and round length.
+			Guid torneo = aliceRoom.CreateMatch("torneo", MatchType.FourPlayer, MatchSetType.DueSet, true, 7, 9, 300);
+			GameServerFixture.WaitFor(() => bobRoom.GetMatchById(torneo) != null);
+			ServerMatch table = (ServerMatch)ServerRoom("Azzurra").GetMatchById(torneo);
+			Assert.Equal(new[] { 7, 9, 300 }, new[] { table.TorneoID, table.SfidaID, table.DurataTurno });
+			Assert.Equal(7, ((ClientMatch)bobRoom.GetMatchById(torneo)).TorneoID);
 			alice.Destroy();
 			bob.Destroy();
 		}
@@ -229,6 +237,12 @@ namespace VelveMex.GameManagement.Tests
 
 			table.LeaveMatch(alice.UserId);
 			GameServerFixture.WaitFor(() => { lock (seats) return seats.Any(e => e.MatchId == id && e.PlayerId == alice.UserId && e.IsLeaving); });
+
+			// A seat taken by a player this client does not know is told with no name.
+			Guid stranger = Guid.NewGuid();
+			IMessage seat = new GameProtocolMessageFactory().CreateEventMessagePlayerPositionSet(stranger, (int)OnTablePosition.Est, id, false);
+			typeof(ClientMatchChannel).GetMethod("ProcessEventMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bobRoom, new object[] { seat });
+			lock (seats) Assert.Contains(seats, e => e.PlayerId == stranger && e.Position == OnTablePosition.Est && e.Username == "");
 			alice.Destroy();
 			bob.Destroy();
 		}
@@ -246,6 +260,13 @@ namespace VelveMex.GameManagement.Tests
 
 			aliceRoom.SendChatMessage("buongiorno stanza");
 			GameServerFixture.WaitFor(() => { lock (heard) return heard.Contains(a + ":buongiorno stanza"); });
+
+			// Chat from a sender no directory knows is still passed on, with no name.
+			Message chat = new Message(MessageTypes.Document, (int)GameProtocolMessageCodes.ChatMessage);
+			chat.Body = "chi parla?";
+			chat.SenderId = Guid.NewGuid();
+			typeof(ServerMatchChannel).GetMethod("ProcessDocumentMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ServerRoom("Rosa"), new object[] { chat });
+			GameServerFixture.WaitFor(() => { lock (heard) return heard.Contains(":chi parla?"); });
 			alice.Destroy();
 			bob.Destroy();
 		}

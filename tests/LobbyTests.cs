@@ -76,7 +76,7 @@ namespace VelveMex.GameManagement.Tests
 		public void RoomCountsAndPlayerProfilesAreQueried()
 		{
 			string username;
-			ClientChannelContainer client = server.ConnectNewUser("counts", out username);
+			ClientChannelContainer client = server.ConnectNewUser("counts{0}", out username);
 			Inbox inbox = new Inbox(client);
 			Guid roomId = server.Container.GetMatchChannelId("Verde");
 			ClientChannel room = client.GetChannelById(roomId);
@@ -112,6 +112,16 @@ namespace VelveMex.GameManagement.Tests
 			toPlayer.ContainerId = client.UserId;
 			client.SendMessage(toPlayer);
 			Assert.Contains("un=\"" + username + "\"", inbox.WaitFor(m => m.CorrelationId == toPlayer.MessageId).Body);
+
+			// A destroyed player no longer answers on the connection.
+			server.Container.GetPlayerById(client.UserId).Destroy();
+			IMessage afterDestroy = factory.CreateCommandMessageReadProfile(client.UserId);
+			afterDestroy.ContainerId = client.UserId;
+			client.SendMessage(afterDestroy);
+			IMessage again = factory.CreateCommandMessageReadProfile(client.UserId);
+			client.SendMessage(again);
+			inbox.WaitFor(m => m.CorrelationId == again.MessageId);
+			Assert.Empty(inbox.All(m => m.CorrelationId == afterDestroy.MessageId));
 			client.Disconnect();
 		}
 

@@ -124,7 +124,18 @@ namespace VelveMex.GameManagement.Tests
 				seat = seats[(Array.IndexOf(seats, seat) + 1) % 4];
 			}
 			Assert.Equal(39, draws);
-			Assert.Equal(2, Card.RegularExpression.Matches(Ask(seats[0], factory.CreateCommandMessageGetAllCardStack()).Body).Count);
+
+			// The stack is shown to an admin only: a player asking gets no reply.
+			IMessage peek = factory.CreateCommandMessageGetAllCardStack();
+			seats[0].Table.SendMessage(peek);
+			Details(seats[0]);
+			Assert.Empty(seats[0].Inbox.All(m => m.CorrelationId == peek.MessageId));
+			string admin = Db.NewName("admin");
+			Db.AddUser(admin);
+			Db.Scalar("UPDATE aspnet_users SET IsAdmin = 1 WHERE UserName = ?n", "?n", admin);
+			Seat moderator = Enter(admin);
+			Join(moderator, seats[0].Table.SessionId, OnTablePosition.None);
+			Assert.Equal(2, Card.RegularExpression.Matches(Ask(moderator, factory.CreateCommandMessageGetAllCardStack()).Body).Count);
 
 			// No closure: no bonus, both sides pay the pozzetto and the cards in hand.
 			ScoreTable[] scores = Scores(Last(seats[0], GameProtocolMessageCodes.MatchFinished));
@@ -135,7 +146,7 @@ namespace VelveMex.GameManagement.Tests
 				Assert.Equal(inHand, scores[side].CardsInHandScore);
 				Assert.Equal(ScoreTable.POZZETTO_PENALTY - inHand, scores[side].GrandTotal);
 			}
-			Close(seats);
+			Close(seats.Concat(new[] { moderator }).ToArray());
 		}
 
 		[Fact]

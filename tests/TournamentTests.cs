@@ -164,7 +164,9 @@ namespace VelveMex.GameManagement.Tests
 			Assert.Equal(2, running.Stato);
 			Assert.Matches("^[0-9]+-2$", running.Metadata);
 
-			// Everyone takes the called seat and is ready; the round (2 seconds) then marks the last turns.
+			// Everyone is ready in the called seat, but at table 2 pair 3 swaps Nord and Sud; the
+			// round (2 seconds) then marks the last turns.
+			int[] taken = { 1, 3, 2, 4, 3, 1, 2, 4 };
 			ClientSession[] sessions = new ClientSession[8];
 			for (int i = 0; i < 8; i++)
 			{
@@ -173,7 +175,7 @@ namespace VelveMex.GameManagement.Tests
 				sessions[i] = (ClientSession)channel.GetSessionById(tables[i / 4]);
 				inboxes[i].Watch(sessions[i]);
 				sessions[i].JoinSession(clients[i].UserId, names[i]);
-				sessions[i].SendMessage(factory.CreateCommandMessageSetPlayerPosition(clients[i].UserId, seats[i % 4]));
+				sessions[i].SendMessage(factory.CreateCommandMessageSetPlayerPosition(clients[i].UserId, taken[i]));
 				sessions[i].SendMessage(factory.CreateCommandMessageReadyToPlay(clients[i].UserId));
 			}
 			ServerMatch[] matches = Array.ConvertAll(tables, t => (ServerMatch)room.GetMatchById(t));
@@ -191,7 +193,7 @@ namespace VelveMex.GameManagement.Tests
 					card.Deserialize(Card.RegularExpression.Match(Ask(sessions[i], inboxes[i], factory.CreateCommandMessageTakeCardFromStack(clients[i].UserId)).Body).Value);
 					sessions[i].SendMessage(factory.CreateCommandMessageDiscardCard(clients[i].UserId, card));
 					Ask(sessions[i], inboxes[i], factory.CreateCommandMessageGetMatchDetails());
-					i = 4 * t + Array.IndexOf(seats, seats[i % 4] % 4 + 1);
+					i = Array.IndexOf(taken, taken[i] % 4 + 1, 4 * t, 4);
 				}
 				IMessage finished = inboxes[4 * t].WaitFor((int)GameProtocolMessageCodes.MatchFinished);
 				finals[t] = new[] { new ScoreTable(), new ScoreTable() };

@@ -431,12 +431,11 @@ namespace VelveMex.GameManagement.Client
 					GameProtocolMessageInterpreter.ParseEventMessagePlayerPositionSet(eventMessage, out playerId, out position, out matchID, out isObserver);
           OnTablePosition pos = (OnTablePosition)position;
 					IPlayer player = GetPlayerById(playerId);
-					// A player missing from the directory is only logged; the next line still
-					// reads player.Username.
+					// A player missing from the directory is logged and told with no username.
 					if (player == null)
 						logger.InfoFormat("{0} {1} {2}", playerId, pos, isObserver);
 
-					mea = new MatchEventArgs(matchID, pos, playerId, player.Username, isObserver);
+					mea = new MatchEventArgs(matchID, pos, playerId, player == null ? string.Empty : player.Username, isObserver);
 					OnMatchStatusUpdated(mea);
 
           break;
@@ -503,9 +502,9 @@ namespace VelveMex.GameManagement.Client
 				case (int)GameProtocolMessageCodes.ChatMessage:
 				{
 					// The sender is resolved through the player directory so the chat event
-					// carries a username as well as an id.
+					// carries a username as well as an id (none for a sender not there).
 					IPlayer player = GetPlayerById(documentMessage.SenderId);
-					ChatMessageEventArgs chatMEA = new ChatMessageEventArgs(player.PlayerId, player.Username, documentMessage.Body);
+					ChatMessageEventArgs chatMEA = new ChatMessageEventArgs(documentMessage.SenderId, player == null ? string.Empty : player.Username, documentMessage.Body);
 					OnChatMessageReceived(chatMEA);
 					
 					break;

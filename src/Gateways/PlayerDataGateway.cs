@@ -794,6 +794,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         Debug.ExceptionLogger.Instance.Log(e, "InsertUserScore ");
+                        throw;
                     }
                     finally
                     {
@@ -843,6 +844,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         Debug.ExceptionLogger.Instance.Log(e, "InsertUserScore ");
+                        throw;
                     }
                     finally
                     {
@@ -1031,6 +1033,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         VelveMex.Debug.ExceptionLogger.Instance.Log(e, "InsertUserScore ");
+                        throw;
                     }
                     finally
                     {
@@ -1081,6 +1084,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         VelveMex.Debug.ExceptionLogger.Instance.Log(e, "InsertUserScore ");
+                        throw;
                     }
                     finally
                     {
@@ -1260,6 +1264,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         VelveMex.Debug.ExceptionLogger.Instance.Log(e, "InsertUserSecondaryScore ");
+                        throw;
                     }
                     finally
                     {
@@ -1310,6 +1315,7 @@ namespace VelveMex.GameManagement.Gateways
                     catch (MySqlException e)
                     {
                         VelveMex.Debug.ExceptionLogger.Instance.Log(e, "InsertUserSecondaryScore ");
+                        throw;
                     }
                     finally
                     {

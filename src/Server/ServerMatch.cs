@@ -620,7 +620,7 @@ namespace VelveMex.GameManagement.Server
             this.abandonTimer = new System.Timers.Timer(ServerMatch.TIMEOUT_ABANDON);
             this.abandonTimer.Enabled = false;
             this.abandonTimer.AutoReset = false;
-            this.abandonTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnAbandonTimerElapsed);
+            this.abandonTimer.Elapsed += (timer, elapsed) => { lock (this) { this.OnAbandonTimerElapsed(timer, elapsed); } };
             this.abandonedPlayers = new SortedList<string, OnTablePosition>();
             this.allowOtherPlayers = true;
             this.substitutedPositions = new List<OnTablePosition>();
@@ -681,7 +681,7 @@ namespace VelveMex.GameManagement.Server
             this.abandonTimer = new System.Timers.Timer(ServerMatch.TIMEOUT_ABANDON);
             this.abandonTimer.Enabled = false;
             this.abandonTimer.AutoReset = false;
-            this.abandonTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnAbandonTimerElapsed);
+            this.abandonTimer.Elapsed += (timer, elapsed) => { lock (this) { this.OnAbandonTimerElapsed(timer, elapsed); } };
             this.abandonedPlayers = new SortedList<string, OnTablePosition>();
              this.allowOtherPlayers = false;
             this.substitutedPositions = new List<OnTablePosition>();
@@ -922,7 +922,7 @@ namespace VelveMex.GameManagement.Server
 		private void session_DocumentMessageReceived(object sender, MessageEventArgs e)
 		{
 			IMessage message = e.Message;
-			this.ProcessDocumentMessage(message);
+			lock (this) { this.ProcessDocumentMessage(message); }
 		}
 
         /// <summary>
@@ -1181,8 +1181,12 @@ namespace VelveMex.GameManagement.Server
                     }                    
                     break;
                 case (int)GameProtocolMessageCodes.GetAllCardsStack:
-                    responseMessage = this.messageFactory.CreateResponseMessageGetAllCardStack(commandMessage, this.playingCardStack);
-                    this.session.SendMessage(responseMessage);
+                    IPlayer stackRequester = this.GetPlayerById(commandMessage.SenderId);
+                    if (stackRequester != null && stackRequester.IsAdmin)
+                    {
+                        responseMessage = this.messageFactory.CreateResponseMessageGetAllCardStack(commandMessage, this.playingCardStack);
+                        this.session.SendMessage(responseMessage);
+                    }
                     break;
                 case (int)GameProtocolMessageCodes.GetMatchSteps:
                     responseMessage = this.messageFactory.CreateResponseMessageGetMatchSteps(commandMessage, this.MatchSteps);
@@ -1231,7 +1235,7 @@ namespace VelveMex.GameManagement.Server
                     {
                         if (this.currentAbandonRequestPoll != null)
                         {
-                            this.currentAbandonRequestPoll.AddResponse(tempPollCode);
+                            this.currentAbandonRequestPoll.AddResponse(documentMessage.SenderId, tempPollCode);
                             if (this.currentAbandonRequestPoll.IsCompleted())
                             {
                                 int responsesCount = 0;
@@ -1275,7 +1279,7 @@ namespace VelveMex.GameManagement.Server
                     {
                         if (this.currentSuspensionRequestPoll != null)
                         {
-                            this.currentSuspensionRequestPoll.AddResponse(tempPollCode);
+                            this.currentSuspensionRequestPoll.AddResponse(documentMessage.SenderId, tempPollCode);
                             if (this.currentSuspensionRequestPoll.IsCompleted())
                             {
                                 int responsesCount = 0;
@@ -1321,7 +1325,7 @@ namespace VelveMex.GameManagement.Server
                     {
                         if (this.currentPoll != null)
                         {
-                            this.currentPoll.AddResponse(tempPollCode);
+                            this.currentPoll.AddResponse(documentMessage.SenderId, tempPollCode);
                             if (this.currentPoll.IsCompleted())
                             {
                                 int winningResponse = this.currentPoll.GetWinnerResponseCode();
@@ -1783,8 +1787,8 @@ namespace VelveMex.GameManagement.Server
             this.session.SendMessageToAll(newMessage);
             IMessage playerMessage = this.messageFactory.CreateResponseMessageTakeDiscardCardSet(newMessage, player.PlayerId, this.discardCardSet);
             player.SendMessage(playerMessage);
+            CardSetEventArgs cse = new CardSetEventArgs(player.PlayerId, player.Username, this.discardCardSet.Clone());
             this.discardCardSet.ListOfPlayingCards.Clear();
-            CardSetEventArgs cse = new CardSetEventArgs(player.PlayerId, player.Username, this.discardCardSet);
             this.OnDiscardSetTaken(cse);
         }
 
@@ -2463,7 +2467,8 @@ namespace VelveMex.GameManagement.Server
 			BurracowebTorneoObjects.Coppia c = BurracowebTorneoObjects.Coppia.GetCoppiaCognomiClass(this.torneoID ,s.Coppia1Numero)[0];
 			int nsScore = this.nordSudScoreTable.GrandTotal;
 			int eoScore = this.estOvestScoreTable.GrandTotal;
-			if (c.UsernameI.ToLower() == this.nordPlayer.Username.ToLower() || c.UsernameII.ToLower() == this.sudPlayer.Username.ToLower())
+			string nord = this.leavedUsernames[1].ToLower(), sud = this.leavedUsernames[3].ToLower();
+			if (c.UsernameI.ToLower() == nord || c.UsernameI.ToLower() == sud || c.UsernameII.ToLower() == nord || c.UsernameII.ToLower() == sud)
 			{
 				s.Coppia1Risultato = this.nordSudScoreTable.GrandTotal;
 				s.Coppia2Risultato = this.estOvestScoreTable.GrandTotal;
@@ -2651,6 +2656,7 @@ namespace VelveMex.GameManagement.Server
             catch (Exception err)
             {
                 this.logger.Error(err);
+                throw;
             }
         }
 

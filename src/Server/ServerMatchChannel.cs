@@ -366,7 +366,7 @@ namespace VelveMex.GameManagement.Server
                 case (int)GameProtocolMessageCodes.ChatMessage:
                     IPlayer sender = GetPlayerById(documentMessage.SenderId);
                     channel.SendMessageToAll(documentMessage);
-                    ChatMessageEventArgs e = new ChatMessageEventArgs(sender.PlayerId, sender.Username, documentMessage.Body);
+                    ChatMessageEventArgs e = new ChatMessageEventArgs(documentMessage.SenderId, sender != null ? sender.Username : string.Empty, documentMessage.Body);
                     OnChatMessageReceived(e);
                     break;
             }
@@ -383,6 +383,8 @@ namespace VelveMex.GameManagement.Server
 			
 			// destroy channel
 			channel.Destroy();
+
+			if (turnoTimer != null) { turnoTimer.Stop(); turnoTimer.Dispose(); }
         }
 
 		/// <summary>
@@ -421,13 +423,15 @@ namespace VelveMex.GameManagement.Server
         }
 
 		/// <summary>
-		/// The container entry is removed before the session is destroyed.
+		/// The container entry is removed before the session is destroyed, so the match is
+		/// destroyed here: the SessionDestroyed handler no longer finds it.
 		/// </summary>
 		public override void DestroyMatch(Guid matchId)
 		{
-                matches.GetMatchById(matchId);
+                IMatch match = matches.GetMatchById(matchId);
 				matches.RemoveMatch(matchId);
 				channel.DestroySession(matchId);
+				if (match != null) match.Destroy();
 		}
 
 		public override IPlayer GetPlayerById(Guid playerId)
@@ -577,10 +581,10 @@ namespace VelveMex.GameManagement.Server
             durataTurno = torneo.DurataTurno;
 
             // A new timer is created on every call, ticking every 1000 ms with AutoReset; the
-            // previous one is stopped, or it would keep marking last turns every second (its
-            // handler stops only the current timer). For example, a DurataTurno of 3600 closes
-            // the round after 3600 ticks.
-            if (turnoTimer != null) turnoTimer.Stop();
+            // previous one is stopped and released, or it would keep marking last turns every
+            // second (its handler stops only the current timer). For example, a DurataTurno of
+            // 3600 closes the round after 3600 ticks.
+            if (turnoTimer != null) { turnoTimer.Stop(); turnoTimer.Dispose(); }
             turnoTimer = new System.Timers.Timer();
             turnoTimer.Interval = 1000;
             turnoTimer.Enabled = false;
@@ -618,8 +622,8 @@ namespace VelveMex.GameManagement.Server
         /// </summary>
         private void OnTurnoTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // Runs on a thread-pool thread. Any exception stops the countdown, and CloseMatches is
-            // then never reached.
+            // Runs on a thread-pool thread. Any exception is logged and stops the countdown, and
+            // CloseMatches is then never reached.
             try
             {
                 turnoElapsedTime++;
@@ -638,6 +642,7 @@ namespace VelveMex.GameManagement.Server
             }
             catch (Exception ex)
             {
+                logger.Error(ex);
                 turnoTimer.Stop();
                 turnoTimer.Enabled = false;
             }

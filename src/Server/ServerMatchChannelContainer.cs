@@ -582,9 +582,7 @@ namespace VelveMex.GameManagement.Server
 
                             if (playerProfile != null)
                             {
-                                // The formatted profile is used as the format string, so any
-                                // braces it contains would be read as format items.
-                                playerInfoStringBuilder.AppendFormat(
+                                playerInfoStringBuilder.Append(
                                     messageFactory.FormatUserProfile(playerId,
                                     playerProfile, player.PlayerMatchStatus));
                             }
@@ -804,7 +802,7 @@ namespace VelveMex.GameManagement.Server
                         // "anna,luca". This is safe because the branch runs only after at least
                         // one name was appended.
                         string miss = "Il turno non può iniziare perchè mancano " + NotOnTable.Substring(0, NotOnTable.Length - 1);
-                        logger.WarnFormat("----------------->" + miss);
+                        logger.Warn("----------------->" + miss);
                         SendChatMessage(miss);
                         e.Stato = 4;
                         e.TurnoID = turni[0].TurnoID;

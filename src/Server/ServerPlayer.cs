@@ -234,7 +234,10 @@ namespace VelveMex.GameManagement.Server
 
 		public override void Destroy()
 		{
-			// Do nothing
+			this.user.CommandMessageReceived -= new MessageEventHandler( user_CommandMessageReceived );
+			this.user.DocumentMessageReceived -= new MessageEventHandler( user_DocumentMessageReceived );
+			this.user.EventMessageReceived -= new MessageEventHandler( user_EventMessageReceived );
+			this.user.ErrorMessageReceived -= new MessageEventHandler( user_ErrorMessageReceived );
 		}
 
 		public override void ChangeStatus( PlayerPersonalStatus status )

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -20,16 +21,16 @@ namespace VelveMex.GameManagement.Types
 		public OnTablePosition PlayerPosition;
 		public string[] PlayerNames;
 
-		public static Regex RegularExpression = new Regex( @"<md id=""(?<id>[^""]+)"" nm=""(?<name>[^""]+)"" dt=""(?<date>[^""]+)"" tp=""(?<type>[^""]+)"" st=""(?<setType>[^""]+)"" pp=""(?<playerPosition>[^""]+)"">(?<players>(<pl po=""[^""]+"" nm=""[^""]+"" />)*)</md>", 
+		public static Regex RegularExpression = new Regex( @"<md id=""(?<id>[^""]+)"" nm=""(?<name>[^""]+)"" dt=""(?<date>[^""]+)"" tp=""(?<type>[^""]+)"" st=""(?<setType>[^""]+)"" pp=""(?<playerPosition>[^""]+)"">(?<players>(<pl po=""[^""]+"" nm=""[^""]*"" />)*)</md>", 
 		  RegexOptions.Compiled | RegexOptions.IgnoreCase );
 		#region Serialize
 		public string Serialize()
 		{
 			StringBuilder builder = new StringBuilder();
-			// The date is written day-first; Deserialize reads it back with Convert.ToDateTime,
-			// which follows the current culture, so both ends must agree on that order.
+			// The date is written day-first, whatever the culture; Deserialize reads it back in
+			// the same fixed form.
 			builder.AppendFormat( @"<md id=""{0}"" nm=""{1}"" dt=""{2}"" tp=""{3}"" st=""{4}"" pp=""{5}"">",
-				this.ID, this.Name, this.Date.ToString( "dd/MM/yyyy HH:mm:ss" ),
+				this.ID, this.Name, this.Date.ToString( "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture ),
 				(int)this.Type, (int)this.SetType,
 				(int)this.PlayerPosition );
 			for( int i = 0; i < this.PlayerNames.Length; i++ )
@@ -46,7 +47,7 @@ namespace VelveMex.GameManagement.Types
 		#region Deserialize
 		public void Deserialize( string modelData )
 		{
-			Regex regPlayers = new Regex( @"<pl po=""(?<position>[^""]+)"" nm=""(?<playerName>[^""]+)"" />",
+			Regex regPlayers = new Regex( @"<pl po=""(?<position>[^""]+)"" nm=""(?<playerName>[^""]*)"" />",
 				RegexOptions.Compiled | RegexOptions.IgnoreCase );
 
 			// When the text does not match, the struct is left unchanged rather than cleared.
@@ -55,7 +56,7 @@ namespace VelveMex.GameManagement.Types
 			{
 				this.ID = Convert.ToInt32( match.Groups[ "id" ].Value );
 				this.Name = match.Groups[ "name" ].Value;
-				this.Date = Convert.ToDateTime( match.Groups[ "date" ].Value );
+				this.Date = DateTime.ParseExact( match.Groups[ "date" ].Value, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture );
 				this.Type = (MatchType)Convert.ToInt32( match.Groups[ "type" ].Value );
 				this.SetType = (MatchSetType)Convert.ToInt32( match.Groups[ "setType" ].Value );
 				this.PlayerPosition = (OnTablePosition)Convert.ToInt32( match.Groups[ "playerPosition" ].Value );
