@@ -275,21 +275,6 @@ namespace VelveMex.GameManagement.Tests
 		}
 
 		[Fact]
-		public void ATableTheRoomDestroysForgetsItsLeaver()
-		{
-			Seat[] seats = Open(MatchType.TwoPlayer, MatchSetType.UnSet, OnTablePosition.Nord, OnTablePosition.Est);
-			ReadyAll(seats);
-			ServerMatch table = Table(seats[1]);
-			seats[0].Client.Disconnect();
-			GameServerFixture.WaitFor(() => Leaved(seats[0].Username) != null);
-
-			Room.DestroyMatch(table.MatchId);
-			Assert.Null(Room.GetMatchById(table.MatchId));
-			Assert.Null(Leaved(seats[0].Username));
-			Close(new[] { seats[1] });
-		}
-
-		[Fact]
 		public void ALeaverIsOfferedHisTableAtLoginAndTakesHisSeatAndCardsBack()
 		{
 			Seat[] seats = Open(MatchType.TwoPlayer, MatchSetType.UnSet, OnTablePosition.Nord, OnTablePosition.Est);
@@ -305,7 +290,14 @@ namespace VelveMex.GameManagement.Tests
 			Join(back, table.MatchId, OnTablePosition.Nord);
 			Assert.Equal(Keys(leaves.Hand), Keys(TakeCards(back)));
 			Assert.Null(Leaved(leaves.Username));
-			Close(new[] { back, seats[1] });
+
+			// The room destroying the table forgets whoever left it.
+			seats[1].Client.Disconnect();
+			GameServerFixture.WaitFor(() => Leaved(seats[1].Username) != null);
+			Room.DestroyMatch(table.MatchId);
+			Assert.Null(Room.GetMatchById(table.MatchId));
+			Assert.Null(Leaved(seats[1].Username));
+			Close(new[] { back });
 		}
 	}
 }
