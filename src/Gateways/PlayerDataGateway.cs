@@ -92,7 +92,7 @@ namespace VelveMex.GameManagement.Gateways
             {
                 GameConfiguration gameConfig = GameConfiguration.GetConfig();
 
-                Provider playerProvider = (Provider)gameConfig.Providers[gameConfig.DefaultProvider];
+                Provider playerProvider = gameConfig.Providers[gameConfig.DefaultProvider];
 
                 if (playerProvider != null)
                 {
@@ -263,7 +263,7 @@ namespace VelveMex.GameManagement.Gateways
         {
             MembershipUser user = Membership.GetUser(userName);
 
-            double score = (double)0.0;
+            double score = 0.0;
 
             MySqlConnection conn = new MySqlConnection(connectionString);
 

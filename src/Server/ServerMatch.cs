@@ -616,7 +616,7 @@ namespace VelveMex.GameManagement.Server
                 this.leavedUsernames[i] = string.Empty;
             }
             this.currentPoll = null;
-            this.currentPollStatus = 0;
+            this.currentPollStatus = PollManager.POLL_WAITRETURN;
             this.abandonTimer = new System.Timers.Timer(ServerMatch.TIMEOUT_ABANDON);
             this.abandonTimer.Enabled = false;
             this.abandonTimer.AutoReset = false;
@@ -677,7 +677,7 @@ namespace VelveMex.GameManagement.Server
                 this.leavedUsernames[i] = string.Empty;
             }
             this.currentPoll = null;
-            this.currentPollStatus = 0;
+            this.currentPollStatus = PollManager.POLL_WAITRETURN;
             this.abandonTimer = new System.Timers.Timer(ServerMatch.TIMEOUT_ABANDON);
             this.abandonTimer.Enabled = false;
             this.abandonTimer.AutoReset = false;
@@ -827,7 +827,7 @@ namespace VelveMex.GameManagement.Server
                             {
                                 this.currentAbandonRequestPoll.ChangeRequiredResponses(this.NumberOfPlayers - 1);
                             }
-                            this.currentPollStatus = 0;
+                            this.currentPollStatus = PollManager.POLL_WAITRETURN;
                             this.allowOtherPlayers = false;
                             this.abandonTimer.Enabled = true;
                             this.abandonTimer.Start();
@@ -844,7 +844,7 @@ namespace VelveMex.GameManagement.Server
                             }
                             this.playersAllowedToAbandon.Remove(leavedPlayer.PlayerId);
                             this.allowOtherPlayers = true;
-                            this.currentPollStatus = 1;
+                            this.currentPollStatus = PollManager.POLL_ALLOWANOTHER;
 							if(this.torneoID == 0)
 							{
 								this.abandonTimer.Enabled = true;
@@ -869,7 +869,7 @@ namespace VelveMex.GameManagement.Server
 
         private void OnAbandonTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (this.currentPollStatus == 0)
+            if (this.currentPollStatus == PollManager.POLL_WAITRETURN)
             {
 				logger.Warn("-------->Sondaggio stato del match : " + matchStatus.ToString());
                 if (NumberOfPlayers != (int)MatchType)
@@ -1332,7 +1332,7 @@ namespace VelveMex.GameManagement.Server
                                 switch (winningResponse)
                                 {
                                     case (int)VelveMex.GameManagement.ResponseTypes.AbandonRequest:
-                                        this.currentPollStatus = 0;
+                                        this.currentPollStatus = PollManager.POLL_WAITRETURN;
                                         this.allowOtherPlayers = false;
                                         this.abandonTimer.Interval = ServerMatch.POLL_TIMEOUT;
                                         this.abandonTimer.Enabled = true;
@@ -1340,7 +1340,7 @@ namespace VelveMex.GameManagement.Server
                                         break;
                                     case (int)VelveMex.GameManagement.ResponseTypes.WaitAnother:
 
-                                        this.currentPollStatus = 1;
+                                        this.currentPollStatus = PollManager.POLL_ALLOWANOTHER;
                                         this.abandonTimer.Interval = ServerMatch.POLL_TIMEOUT;
                                         this.abandonTimer.Enabled = true;
                                         this.abandonTimer.Start();
@@ -1358,14 +1358,14 @@ namespace VelveMex.GameManagement.Server
                                         this.abandonedPlayers.Clear();
                                         break;
                                     case (int)VelveMex.GameManagement.ResponseTypes.SuspendRequest:
-                                        this.currentPollStatus = 2;
+                                        this.currentPollStatus = PollManager.POLL_WAITANOTHER;
                                         this.allowOtherPlayers = true;
                                         this.abandonTimer.Interval = ServerMatch.POLL_TIMEOUT;
                                         this.abandonTimer.Enabled = true;
                                         this.abandonTimer.Start();
                                         break;
                                     case (int)VelveMex.GameManagement.ResponseTypes.ShutdownMatch:
-                                        this.currentPollStatus = 3;
+                                        this.currentPollStatus = PollManager.POLL_CLOSEMATCH;
                                         this.abandonTimer.Enabled = false;
                                         this.abandonTimer.Stop();
                                         this.MatchStatus = MatchStatus.Completed;
@@ -2524,7 +2524,7 @@ namespace VelveMex.GameManagement.Server
 			}
 			string data = emacoo.ZipLib.GetCompressedString(sb.ToString());
 			ServerMatchChannel smc= (ServerMatchChannel)this.parentMatchChannel;
-			Message msg= new Message(MessageTypes.Event, 1030);
+			Message msg= new Message(MessageTypes.Event, (int)GameProtocolMessageCodes.UpdateTorneoStats);
 			msg.Body=data;
 			smc.SendMessageToAll(msg);
 			
@@ -2572,17 +2572,17 @@ namespace VelveMex.GameManagement.Server
         private SortedList<int, string> CreateAllowedResponsesForAbandon()
         {
             SortedList<int, string> responses = new SortedList<int, string>();
-            responses.Add(0, "Attendi il giocatore");
-            responses.Add(1, "Consenti subentro");
-            responses.Add(3, "Chiudi la partita");
+            responses.Add(PollManager.POLL_WAITRETURN, "Attendi il giocatore");
+            responses.Add(PollManager.POLL_ALLOWANOTHER, "Consenti subentro");
+            responses.Add(PollManager.POLL_CLOSEMATCH, "Chiudi la partita");
             return responses;
         }
 
         private SortedList<int, string> CreateAllowedResponsesForWaitAnother()
         {
             SortedList<int, string> responses = new SortedList<int, string>();
-            responses.Add(2, "Attendi un subentro");
-            responses.Add(3, "Chiudi la partita");
+            responses.Add(PollManager.POLL_WAITANOTHER, "Attendi un subentro");
+            responses.Add(PollManager.POLL_CLOSEMATCH, "Chiudi la partita");
             return responses;
         }
 

@@ -242,25 +242,25 @@ namespace VelveMex.GameManagement.Server
 
 		private void channel_CommandMessageReceived(object sender, MessageEventArgs e)
 		{
-			IMessage message = e.Message as IMessage;
+			IMessage message = e.Message;
 			ProcessCommandMessage(message);
 		}
 
 		private void channel_DocumentMessageReceived(object sender, MessageEventArgs e)
 		{
-			IMessage message = e.Message as IMessage;
+			IMessage message = e.Message;
 			ProcessDocumentMessage(message);
 		}
 
 		private void channel_EventMessageReceived(object sender, MessageEventArgs e)
 		{
-			IMessage message = e.Message as IMessage;
+			IMessage message = e.Message;
 			ProcessEventMessage(message);
 		}
 
 		private void channel_ErrorMessageReceived(object sender, MessageEventArgs e)
 		{
-            IMessage message = e.Message as IMessage;
+            IMessage message = e.Message;
 		}
 
 		protected override void ProcessEventMessage(IMessage eventMessage)

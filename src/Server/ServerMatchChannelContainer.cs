@@ -472,14 +472,14 @@ namespace VelveMex.GameManagement.Server
         protected void channelContainer_CommandMessageReceived(object sender,
             MessageEventArgs e)
         {
-            IMessage message = (IMessage)e.Message;
+            IMessage message = e.Message;
             ProcessCommandMessage(message);            
         }
 
         protected void channelContainer_DocumentMessageReceived(object sender,
             MessageEventArgs e)
         {
-            IMessage message = (IMessage)e.Message;
+            IMessage message = e.Message;
 
             ProcessDocumentMessage(message);
         }
@@ -487,7 +487,7 @@ namespace VelveMex.GameManagement.Server
         protected void channelContainer_EventMessageReceived(object sender,
             MessageEventArgs e)
         {
-            IMessage message = (IMessage)e.Message;
+            IMessage message = e.Message;
 
             ProcessEventMessage(message);
         }
@@ -495,7 +495,7 @@ namespace VelveMex.GameManagement.Server
         protected void channelContainer_ErrorMessageReceived(object sender,
             MessageEventArgs e)
         {
-            IMessage message = (IMessage)e.Message;
+            IMessage message = e.Message;
         }
 
         #endregion
@@ -713,7 +713,7 @@ namespace VelveMex.GameManagement.Server
             // Trovo il torneo
             if (torneo.TorneoID <= 0)
             {
-                e.Stato = -1;
+                e.Stato = (int)TorneoStatus.Inesistente;
                 e.TurnoID = 0;
                 return;
 
@@ -721,18 +721,18 @@ namespace VelveMex.GameManagement.Server
             else if (torneo.Stato == BurracowebTorneoObjects.Types.TorneoStato.ON)
             {
                 e.TurnoID = 0;
-                e.Stato = 1;
+                e.Stato = (int)TorneoStatus.Svolgimento;
 
             }
             else if (torneo.Stato == BurracowebTorneoObjects.Types.TorneoStato.OFF)
             {
                 e.TurnoID = 0;
-                e.Stato = 0;
+                e.Stato = (int)TorneoStatus.Aperto;
                 return;
             }
             else
             {
-                e.Stato = 5;
+                e.Stato = (int)TorneoStatus.Completo;
                 e.TurnoID = 0;
                 return;
             }
@@ -741,13 +741,13 @@ namespace VelveMex.GameManagement.Server
             Collection<Turno> turni = Turno.GetItems("TorneoID=" + e.TorneoID, "TurnoID Desc");
             if (turni.Count == 0)
             {
-                e.Stato = 3;
+                e.Stato = (int)TorneoStatus.NessunTurnoDefinito;
                 return;
             }
             else if (turni[0].TurnoConcluso == Turno.TurnoStato.Concluso)
             {
 
-                e.Stato = 3;
+                e.Stato = (int)TorneoStatus.NessunTurnoDefinito;
                 return;
             }
 
@@ -758,7 +758,7 @@ namespace VelveMex.GameManagement.Server
                 ServerMatchChannel TorneoMatch = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
                 if (turni[0].TurnoConcluso == Turno.TurnoStato.INCORSO)
                 {
-							e.Stato = 2;
+							e.Stato = (int)TorneoStatus.TurnoInCorso;
                     e.TurnoID = turni[0].TurnoID;
 						  // The metadata is "elapsed-duration", for example "120-900" when 120 has
 						  // elapsed of a 900 round duration.
@@ -804,7 +804,7 @@ namespace VelveMex.GameManagement.Server
                         string miss = "Il turno non può iniziare perchè mancano " + NotOnTable.Substring(0, NotOnTable.Length - 1);
                         logger.Warn("----------------->" + miss);
                         SendChatMessage(miss);
-                        e.Stato = 4;
+                        e.Stato = (int)TorneoStatus.AlcuniUtentiAssenti;
                         e.TurnoID = turni[0].TurnoID;
                         e.Metadata = NotOnTable.Substring(0, NotOnTable.Length - 1);
                         return;
