@@ -148,10 +148,7 @@ namespace VelveMex.GameManagement
 				SetStarted(this, e);
 		}
 
-		/// <summary>
-		/// Solleva SetCompleted.
-		/// </summary>
-		protected virtual void OnSetSetCompleted(SetEventArgs e)
+		protected virtual void OnSetCompleted(SetEventArgs e)
 		{
 			if (SetCompleted != null)
 				SetCompleted(this, e);

@@ -43,7 +43,7 @@ namespace VelveMex.GameManagement.Tests
 			PaymentDataGateway gw = new PaymentDataGateway(Db.ConnectionString);
 			int paymentID = gw.CreatePayment(u, date, 12.5f, 3);
 
-			gw.UpdateMatch(paymentID, date.AddDays(1), 20f, 4);
+			gw.UpdatePayment(paymentID, date.AddDays(1), 20f, 4);
 
 			Assert.Equal("2011-02-04 10:00:00|20|4", Convert.ToString(Db.Scalar("SELECT CONCAT(DATE_FORMAT(PaymentDate, '%Y-%m-%d %T'), '|', Amount, '|', SubscriptionType) FROM payment WHERE PaymentID = ?id", "?id", paymentID)));
 			Assert.Equal(1, Links(paymentID));

@@ -211,7 +211,7 @@ namespace VelveMex.GameManagement.Client
 					OnSetStarted(new SetEventArgs(MatchId, MatchName, MatchSetType, currentSet));
 					break;
 				case (int)GameProtocolMessageCodes.SetCompleted:
-					OnSetSetCompleted(new SetEventArgs(MatchId, MatchName, MatchSetType, currentSet));
+					OnSetCompleted(new SetEventArgs(MatchId, MatchName, MatchSetType, currentSet));
 					break;
 				case (int)GameProtocolMessageCodes.CardStackShuffled: OnCardStackShuffled(new CardStackEventArgs(playerId, username)); break;
 				case (int)GameProtocolMessageCodes.CardStackCutted: OnCardStackCutted(new CardStackEventArgs(playerId, username)); break;

@@ -82,7 +82,7 @@ namespace VelveMex.GameManagement.Gateways
 		/// Overwrites date, amount and subscription type of the payment with this id; the user link
 		/// is left untouched. An id with no row updates nothing and raises no error.
 		/// </summary>
-		public void UpdateMatch(int paymentID, DateTime paymentDate, float amount, int subscriptionType)
+		public void UpdatePayment(int paymentID, DateTime paymentDate, float amount, int subscriptionType)
 		{
 			MySqlConnection myConnection = new MySqlConnection(connectionString);
 			MySqlCommand myCommand = new MySqlCommand("UPDATE " + Payment_TableName + " SET PaymentDate = ?PaymentDate, Amount = ?Amount, SubscriptionType = ?SubscriptionType WHERE PaymentID = ?PaymentID", myConnection);
