@@ -125,16 +125,16 @@ namespace VelveMex.GameManagement.Client
       MatchSetType matchSetType = MatchSetType.NotSpecified;
       bool allowObservers = true;
       int matchID = -1;
-      int turnoID = 0;
+      int torneoID = 0;
       int sfidaID = 0;
       int durataTurno = 120;
 
       // The out values come from the session metadata written by FormatMatchMetadata, so the field
       // order must match on both sides.
-      GameProtocolMessageInterpreter.ParseMatchMetadata(e.SessionMetadata, out matchType, out matchSetType, out allowObservers, out matchID, out turnoID, out sfidaID, out durataTurno);
+      GameProtocolMessageInterpreter.ParseMatchMetadata(e.SessionMetadata, out matchType, out matchSetType, out allowObservers, out matchID, out torneoID, out sfidaID, out durataTurno);
 
 			MatchEventArgs mea = new MatchEventArgs(e.SessionId, e.SessionName, matchType, matchSetType, allowObservers, matchID);
-      mea.TorneoID = turnoID;
+      mea.TorneoID = torneoID;
       mea.SfidaID = sfidaID;
       mea.DurataTurno = durataTurno;
         
@@ -218,10 +218,10 @@ namespace VelveMex.GameManagement.Client
 			return channel.CreateSession(matchName, messageFactory.FormatMatchMetadata(matchType, matchSetType, allowObservers, -1, 0, 0, 0));
 		}
 
-    public override Guid CreateMatch(string matchName, MatchType matchType, MatchSetType matchSetType, bool allowObservers, int turnoID, int sfidaID, int durataTurno)
+    public override Guid CreateMatch(string matchName, MatchType matchType, MatchSetType matchSetType, bool allowObservers, int torneoID, int sfidaID, int durataTurno)
     {
       // The tournament, challenge and turn-length arguments go in the metadata.
-      return channel.CreateSession(matchName, messageFactory.FormatMatchMetadata(matchType, matchSetType, allowObservers, -1, turnoID, sfidaID, durataTurno));
+      return channel.CreateSession(matchName, messageFactory.FormatMatchMetadata(matchType, matchSetType, allowObservers, -1, torneoID, sfidaID, durataTurno));
     }
 
     /// <summary>
@@ -333,11 +333,11 @@ namespace VelveMex.GameManagement.Client
       queryMatchInfoMessage.Body = ids.ToString();
 
       channel.SendMessage(queryMatchInfoMessage);
-      IMessage msg2 = channel.ReceiveMessageByCorrelationId(queryMatchInfoMessage.MessageId);
+      IMessage reply = channel.ReceiveMessageByCorrelationId(queryMatchInfoMessage.MessageId);
       // Each <mn> element in the reply carries one match's details and its <us .../> user
       // elements; the attributes have to appear in exactly this order for a match to be found.
       Regex regexMatchModel = new Regex(@"<mn id=""(?<matchId>[^""]+)"" ty=""(?<type>[^""]+)"" st=""(?<setType>[^""]+)"" ss=""(?<status>[^""]+)"" ns=""(?<numberOfSets>[^""]+)"" cs=""(?<currentSet>[^""]+)"" np=""(?<numberOfPlayers>[^""]+)"" no=""(?<numberOfObservers>[^""]+)"" ao=""(?<allowObservers>[^""]+)"">(?<users>(<us[^/]+ />)*)</mn>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-      System.Text.RegularExpressions.MatchCollection collection = regexMatchModel.Matches(msg2.Body);
+      System.Text.RegularExpressions.MatchCollection collection = regexMatchModel.Matches(reply.Body);
       foreach (Match match in collection)
       {
         Guid matchGuid = Guid.Empty;
@@ -372,8 +372,8 @@ namespace VelveMex.GameManagement.Client
 
       IMessage queryMatchesMessage = messageFactory.CreateCommandMessageQueryPlayerStoredMatches(playerId);
       channel.SendMessage(queryMatchesMessage);
-      IMessage msg2 = channel.ReceiveMessageByCorrelationId(queryMatchesMessage.MessageId);
-      System.Text.RegularExpressions.MatchCollection collection = MatchDetails.RegularExpression.Matches(msg2.Body);
+      IMessage reply = channel.ReceiveMessageByCorrelationId(queryMatchesMessage.MessageId);
+      System.Text.RegularExpressions.MatchCollection collection = MatchDetails.RegularExpression.Matches(reply.Body);
       foreach (Match match in collection)
       {
         MatchDetails md = new MatchDetails();
@@ -414,7 +414,7 @@ namespace VelveMex.GameManagement.Client
 		protected override void ProcessEventMessage(IMessage eventMessage)
 		{
 			MatchEventArgs mea = null;
-			Guid matchID = Guid.Empty;
+			Guid matchId = Guid.Empty;
 			string from = string.Empty;
 			Guid playerId = Guid.Empty;
 			string username = string.Empty;
@@ -425,17 +425,17 @@ namespace VelveMex.GameManagement.Client
 			{
 				case (int)GameProtocolMessageCodes.PlayerPositionSet:
 				{
-					bool isObserver = false;
+					bool isLeaving = false;
 					// The raw position int is cast straight to OnTablePosition, so server and
 					// client must number seats the same way.
-					GameProtocolMessageInterpreter.ParseEventMessagePlayerPositionSet(eventMessage, out playerId, out position, out matchID, out isObserver);
+					GameProtocolMessageInterpreter.ParseEventMessagePlayerPositionSet(eventMessage, out playerId, out position, out matchId, out isLeaving);
           OnTablePosition pos = (OnTablePosition)position;
 					IPlayer player = GetPlayerById(playerId);
 					// A player missing from the directory is logged and told with no username.
 					if (player == null)
-						logger.InfoFormat("{0} {1} {2}", playerId, pos, isObserver);
+						logger.InfoFormat("{0} {1} {2}", playerId, pos, isLeaving);
 
-					mea = new MatchEventArgs(matchID, pos, playerId, player == null ? string.Empty : player.Username, isObserver);
+					mea = new MatchEventArgs(matchId, pos, playerId, player == null ? string.Empty : player.Username, isLeaving);
 					OnMatchStatusUpdated(mea);
 
           break;
@@ -457,16 +457,16 @@ namespace VelveMex.GameManagement.Client
             // "</matchguid>". When the tag is absent, matchGuid stays Guid.Empty.
             Regex regMatchGuid = new Regex(@"<matchguid>(?<MatchGuid>.+)</matchGuid>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             Regex regPosition = new Regex(@"<position>(?<Position>.+)</position>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-            Match captureMatchGuid = regMatchGuid.Match(eventMessage.Body);
-            if (captureMatchGuid.Success)
+            Match capture = regMatchGuid.Match(eventMessage.Body);
+            if (capture.Success)
             {
-              matchGuid = new Guid(captureMatchGuid.Groups["MatchGuid"].Value);
+              matchGuid = new Guid(capture.Groups["MatchGuid"].Value);
             }
             string positionCode = "";
-            captureMatchGuid = regPosition.Match(eventMessage.Body);
-            if (captureMatchGuid.Success)
+            capture = regPosition.Match(eventMessage.Body);
+            if (capture.Success)
             {
-              positionCode = captureMatchGuid.Groups["Position"].Value;
+              positionCode = capture.Groups["Position"].Value;
             }
             OnTablePosition matchPosition;
             // Seat codes "1" to "4" map to Nord, Est, Sud and Ovest; anything else, including no

@@ -936,24 +936,24 @@ namespace VelveMex.GameManagement.Gateways
 
                 while (reader.Read())
                 {
-                    UserStats state = new UserStats();
+                    UserStats stats = new UserStats();
 
-                    state.GameID = this.gameID;
-                    state.UserId = Convert.ToInt32(reader["UserId"]);
-                    state.Username = Convert.ToString(reader["Username"]);
-                    state.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
-                    state.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
-                    state.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
+                    stats.GameID = this.gameID;
+                    stats.UserId = Convert.ToInt32(reader["UserId"]);
+                    stats.Username = Convert.ToString(reader["Username"]);
+                    stats.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
+                    stats.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
+                    stats.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
                     // Score is stored as a float and rounded to an int here.
-                    state.Score = Convert.ToInt32(reader["Score"]);
-                    state.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
-                    state.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
-                    state.FidelityIndex = (float)reader["FidelityIndex"];
-                    state.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
-                    state.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
-                    state.Position = ranking;
+                    stats.Score = Convert.ToInt32(reader["Score"]);
+                    stats.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
+                    stats.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
+                    stats.FidelityIndex = (float)reader["FidelityIndex"];
+                    stats.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
+                    stats.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
+                    stats.Position = ranking;
 
-                    records.Add(state);
+                    records.Add(stats);
 
                     // per la classifica
                     ranking++;
@@ -1457,23 +1457,23 @@ namespace VelveMex.GameManagement.Gateways
 
                 while (reader.Read())
                 {
-                    UserStats state = new UserStats();
+                    UserStats stats = new UserStats();
 
-                    state.GameID = this.gameID;
-                    state.UserId = Convert.ToInt32(reader["UserId"]);
-                    state.Username = Convert.ToString(reader["Username"]);
-                    state.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
-                    state.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
-                    state.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
-                    state.Score = Convert.ToInt32(reader["Score"]);
-                    state.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
-                    state.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
-                    state.FidelityIndex = (float)reader["FidelityIndex"];
-                    state.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
-                    state.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
-                    state.Position = ranking;
+                    stats.GameID = this.gameID;
+                    stats.UserId = Convert.ToInt32(reader["UserId"]);
+                    stats.Username = Convert.ToString(reader["Username"]);
+                    stats.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
+                    stats.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
+                    stats.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
+                    stats.Score = Convert.ToInt32(reader["Score"]);
+                    stats.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
+                    stats.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
+                    stats.FidelityIndex = (float)reader["FidelityIndex"];
+                    stats.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
+                    stats.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
+                    stats.Position = ranking;
 
-                    records.Add(state);
+                    records.Add(stats);
 
                     // per la classifica
                     ranking++;
@@ -1541,23 +1541,23 @@ namespace VelveMex.GameManagement.Gateways
 
                 while (reader.Read())
                 {
-                    UserStats state = new UserStats();
+                    UserStats stats = new UserStats();
 
-                    state.GameID = this.gameID;
-                    state.UserId = Convert.ToInt32(reader["UserId"]);
-                    state.Username = Convert.ToString(reader["Username"]);
-                    state.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
-                    state.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
-                    state.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
-                    state.Score = Convert.ToInt32(reader["UserScore"]);
-                    state.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
-                    state.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
-                    state.FidelityIndex = (float)reader["FidelityIndex"];
-                    state.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
-                    state.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
-                    state.Position = ranking;
+                    stats.GameID = this.gameID;
+                    stats.UserId = Convert.ToInt32(reader["UserId"]);
+                    stats.Username = Convert.ToString(reader["Username"]);
+                    stats.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
+                    stats.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
+                    stats.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
+                    stats.Score = Convert.ToInt32(reader["UserScore"]);
+                    stats.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
+                    stats.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
+                    stats.FidelityIndex = (float)reader["FidelityIndex"];
+                    stats.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
+                    stats.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
+                    stats.Position = ranking;
 
-                    records.Add(state);
+                    records.Add(stats);
 
                     // per la classifica
                     ranking++;
@@ -1615,23 +1615,23 @@ namespace VelveMex.GameManagement.Gateways
 
                 while (reader.Read())
                 {
-                    UserStats state = new UserStats();
+                    UserStats stats = new UserStats();
 
-                    state.GameID = this.gameID;
-                    state.UserId = Convert.ToInt32(reader["UserId"]);
-                    state.Username = Convert.ToString(reader["Username"]);
-                    state.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
-                    state.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
-                    state.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
-                    state.Score = Convert.ToInt32(reader["UserScore"]);
-                    state.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
-                    state.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
-                    state.FidelityIndex = (float)reader["FidelityIndex"];
-                    state.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
-                    state.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
-                    state.Position = ranking;
+                    stats.GameID = this.gameID;
+                    stats.UserId = Convert.ToInt32(reader["UserId"]);
+                    stats.Username = Convert.ToString(reader["Username"]);
+                    stats.MatchPlayedCount = Convert.ToInt32(reader["MatchPlayedCount"]);
+                    stats.WonMatchCount = Convert.ToInt32(reader["WonMatchCount"]);
+                    stats.LostMatchCount = Convert.ToInt32(reader["LostMatchCount"]);
+                    stats.Score = Convert.ToInt32(reader["UserScore"]);
+                    stats.AbandonCount = Convert.ToInt32(reader["AbandonCount"]);
+                    stats.TechnicalAbandonCount = Convert.ToInt32(reader["TechnicalAbandonCount"]);
+                    stats.FidelityIndex = (float)reader["FidelityIndex"];
+                    stats.SuspentionMatchIndex = (float)reader["SuspentionMatchIndex"];
+                    stats.LastUpdateDate = Convert.ToDateTime(reader["LastUpdateDate"]); ;
+                    stats.Position = ranking;
 
-                    records.Add(state);
+                    records.Add(stats);
 
                     // per la classifica
                     ranking++;
@@ -1831,9 +1831,7 @@ namespace VelveMex.GameManagement.Gateways
 				conn.Close();
 			}
 
-			string[] userIDs = Utility.ConvertToStringArray(usernames);
-
-			return userIDs;
+			return Utility.ConvertToStringArray(usernames);
 		}
 
 		/// <summary>
@@ -1843,7 +1841,7 @@ namespace VelveMex.GameManagement.Gateways
 		/// <returns>Ritorna la lista dei nomi degli amici.</returns>
 		public ArrayList GetUserFriendsList(String userName)
 		{
-            ArrayList options = new ArrayList();
+            ArrayList friends = new ArrayList();
 			
 			MySqlConnection cn = 
 				new MySqlConnection(connectionString);
@@ -1869,7 +1867,7 @@ namespace VelveMex.GameManagement.Gateways
 
 				while(dr.Read())
 				{
-                    options.Add(dr.GetString(0));
+                    friends.Add(dr.GetString(0));
 				}
 			}
 			catch( Exception e )
@@ -1884,7 +1882,7 @@ namespace VelveMex.GameManagement.Gateways
 				cn.Close();
 			}
 
-			return options;
+			return friends;
 		}
 
 		/// <summary>
@@ -1894,7 +1892,7 @@ namespace VelveMex.GameManagement.Gateways
 		/// <returns>Ritorna la lista dei nomi degli utenti bloccati.</returns>
 		public ArrayList GetUserBlackList(String userName)
 		{
-            ArrayList options = new ArrayList();
+            ArrayList blackList = new ArrayList();
 			
 			MySqlConnection cn = 
 				new MySqlConnection(connectionString);
@@ -1920,7 +1918,7 @@ namespace VelveMex.GameManagement.Gateways
 
 				while(dr.Read())
 				{
-                    options.Add(dr.GetString(0));
+                    blackList.Add(dr.GetString(0));
 				}
 			}
 			catch( Exception e )
@@ -1935,7 +1933,7 @@ namespace VelveMex.GameManagement.Gateways
 				cn.Close();
 			}
 
-			return options;
+			return blackList;
 		}
 
         /// <summary>

@@ -11,9 +11,9 @@ namespace VelveMex.GameManagement.RuleEngine
   {
     int System.Collections.IComparer.Compare(object x, object y)
     {
-      Card z = (Card)x;
-      Card w = (Card)y;
-      return (int)z.CardValue - (int)w.CardValue;
+      Card cx = (Card)x;
+      Card cy = (Card)y;
+      return (int)cx.CardValue - (int)cy.CardValue;
     }
   }
 }

@@ -973,8 +973,8 @@ namespace VelveMex.GameManagement.Server
             Guid playerId = Guid.Empty;
             Guid targetPlayerId = Guid.Empty;
             string username = string.Empty;
-            int tempPollCode = -1;
-            int tempCharOnTablePosNum = -1;
+            int tempStatusCode = -1;
+            int tempPositionCode = -1;
             Card card = null;
 			int code = commandMessage.Code;
 			switch(code)
@@ -1131,15 +1131,15 @@ namespace VelveMex.GameManagement.Server
                     this.UpdateMatchSteps();
 					break;
 				case (int)GameProtocolMessageCodes.ChangePlayerStatus:
-					GameProtocolMessageInterpreter.ParseCommandMessagePlayerChangeStatus(commandMessage, out playerId, out tempPollCode);
+					GameProtocolMessageInterpreter.ParseCommandMessagePlayerChangeStatus(commandMessage, out playerId, out tempStatusCode);
 					PlayerPersonalStatus tempStatus = PlayerPersonalStatus.Online;
-					tempStatus = (PlayerPersonalStatus)tempPollCode;
+					tempStatus = (PlayerPersonalStatus)tempStatusCode;
 					this.ChangeStatus(playerId, tempStatus);
 					break;
 				case (int)GameProtocolMessageCodes.SetPlayerPosition:
-					GameProtocolMessageInterpreter.ParseCommandMessageSetPlayerPosition(commandMessage, out playerId, out tempCharOnTablePosNum);
+					GameProtocolMessageInterpreter.ParseCommandMessageSetPlayerPosition(commandMessage, out playerId, out tempPositionCode);
 					OnTablePosition tempPosition = OnTablePosition.None;
-					tempPosition = (OnTablePosition)tempCharOnTablePosNum;
+					tempPosition = (OnTablePosition)tempPositionCode;
 					bool result = false;
 					this.SetPlayerPosition(playerId, tempPosition, out result);
 					responseMessage = this.messageFactory.CreateResponseMessageSetMatchPosition(commandMessage, playerId, result);
@@ -1658,7 +1658,7 @@ namespace VelveMex.GameManagement.Server
                     IMessage newMessage = this.messageFactory.CreateEventMessageSetCompleted(this.nordSudScoreTable, this.estOvestScoreTable);
                     this.session.SendMessageToAll(newMessage);
                     SetEventArgs se = new SetEventArgs(this.MatchId, this.MatchName, this.MatchSetType, this.currentSet);
-					this.OnSetSetCompleted(se);
+					this.OnSetCompleted(se);
                     this.currentSet++;
                     this.currentSetStarted = false;
                     this.nordSudScoreTable.Reset();
@@ -1683,7 +1683,7 @@ namespace VelveMex.GameManagement.Server
                     IMessage newMessage = this.messageFactory.CreateEventMessageSetCompleted(this.nordSudScoreTable, this.estOvestScoreTable);
                     this.session.SendMessageToAll(newMessage);
                     SetEventArgs se = new SetEventArgs(this.MatchId, this.MatchName, this.MatchSetType, this.currentSet);
-					this.OnSetSetCompleted(se);
+					this.OnSetCompleted(se);
                     this.currentSet++;
                     this.currentSetStarted = false;
                     this.nordSudScoreTable.Reset();
@@ -2003,24 +2003,23 @@ namespace VelveMex.GameManagement.Server
         /// <summary>
         /// restituisce il giocatore che ha il compito di iniziare la partita, gioca random
         /// </summary>
-        private ServerPlayer GetRandomFirst(int NUMPLAYERS)
+        private ServerPlayer GetRandomFirst(int numberOfPlayers)
         {
-            int NUmOFPLAYERS = 0;
-            if (NUMPLAYERS == 2) 
+            int playerCount = 0;
+            if (numberOfPlayers == 2) 
             {
-				NUmOFPLAYERS = 2; 
+				playerCount = 2; 
             }
 			else
 			{
-				NUmOFPLAYERS = 4; 
+				playerCount = 4; 
 			}
 				
             int randNum = 0;
             Random r = new Random();
-                randNum =  r.Next(NUmOFPLAYERS) + 1;
+                randNum =  r.Next(playerCount) + 1;
             
-            int i = randNum;
-            switch (i)
+            switch (randNum)
             {
                 case 1:
                         return NordPlayer;
@@ -2938,7 +2937,7 @@ namespace VelveMex.GameManagement.Server
             Match mOvest = rOvest.Match(modelData);
             Match mSud = rSud.Match(modelData);
             CardSet tempCardSet;
-            CardSet playingCardStackCard = new CardSet();
+            CardSet discardedCardSet = new CardSet();
             CardSet topPozzettoCardSet = new CardSet();
             CardSet bottomPozzettoCardSet = new CardSet();
             CardStack playingCardStackDeck = new CardStack();
@@ -2989,8 +2988,8 @@ namespace VelveMex.GameManagement.Server
             if (mDiscardCardSet.Success)
             {
                 string cardSet = mDiscardCardSet.Groups["cardSet"].Value;
-                playingCardStackCard.Deserialize(cardSet);
-                this.discardCardSet = playingCardStackCard;
+                discardedCardSet.Deserialize(cardSet);
+                this.discardCardSet = discardedCardSet;
             }
             if (mTopPozzetto.Success)
             {

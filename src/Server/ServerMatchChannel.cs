@@ -122,16 +122,16 @@ namespace VelveMex.GameManagement.Server
 			MatchType matchType = MatchType.NotSpecified;
 			MatchSetType matchSetType = MatchSetType.NotSpecified;
 			bool allowObservers = true;
-			int borrowedMode = -1;
+			int matchID = -1;
 			int torneoId = 0;
 			int sfidaId = 0;
 			// These are out arguments, which ParseMatchMetadata must assign, so the initial values
 			// here are always replaced.
 			int durataTurno = 120;
 
-			GameProtocolMessageInterpreter.ParseMatchMetadata(e.SessionMetadata, out matchType, out matchSetType, out allowObservers, out borrowedMode, out torneoId, out sfidaId, out durataTurno);
+			GameProtocolMessageInterpreter.ParseMatchMetadata(e.SessionMetadata, out matchType, out matchSetType, out allowObservers, out matchID, out torneoId, out sfidaId, out durataTurno);
 
-			MatchEventArgs ea = new MatchEventArgs(e.SessionId, e.SessionName, matchType, matchSetType, allowObservers, borrowedMode);
+			MatchEventArgs ea = new MatchEventArgs(e.SessionId, e.SessionName, matchType, matchSetType, allowObservers, matchID);
 			ea.TorneoID = torneoId;
 			ea.SfidaID = sfidaId;
 			ea.DurataTurno = durataTurno;
@@ -403,7 +403,7 @@ namespace VelveMex.GameManagement.Server
 		}
 
         /// <summary>
-        /// The metadata is written with borrowedMode -1, in the format that channel_SessionCreated
+        /// The metadata is written with matchID -1, in the format that channel_SessionCreated
         /// parses back.
         /// </summary>
         public override Guid CreateMatch(string matchName, MatchType matchType, MatchSetType matchSetType, bool allowObservers, int torneoID, int sfidaID, int durataTurno)

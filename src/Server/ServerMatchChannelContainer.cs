@@ -755,20 +755,20 @@ namespace VelveMex.GameManagement.Server
             {
                 // The channel named "Torneo" is not among the default channels created here: the
                 // start (GameServer) creates it.
-                ServerMatchChannel TorneoMatch = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
+                ServerMatchChannel TorneoChannel = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
                 if (turni[0].TurnoConcluso == Turno.TurnoStato.INCORSO)
                 {
 							e.Stato = (int)TorneoStatus.TurnoInCorso;
                     e.TurnoID = turni[0].TurnoID;
 						  // The metadata is "elapsed-duration", for example "120-900" when 120 has
 						  // elapsed of a 900 round duration.
-						  e.Metadata = TorneoMatch.turnoElapsedTime + "-" + torneo.DurataTurno;
+						  e.Metadata = TorneoChannel.turnoElapsedTime + "-" + torneo.DurataTurno;
                     return;
                 }
 
                 else
                 {
-						  PlayersCollection players = TorneoMatch.GetPlayers();
+						  PlayersCollection players = TorneoChannel.GetPlayers();
                     Collection<Partecipante> Partecipanti = Partecipante.GetItemsWithUsername("TorneoID=" + e.TorneoID, "TorneoID");
 
                     string NotOnTable = "";
@@ -814,7 +814,7 @@ namespace VelveMex.GameManagement.Server
                         // e.TurnoID is passed as it was set in the ON branch, not
                         // turni[0].TurnoID. The round is marked INCORSO only after StartTurno
                         // returns.
-                        TorneoMatch.StartTurno(e.TorneoID, e.TurnoID);
+                        TorneoChannel.StartTurno(e.TorneoID, e.TurnoID);
                         turni[0].TurnoConcluso = Turno.TurnoStato.INCORSO;
                         turni[0].Update();
                     }
@@ -828,10 +828,10 @@ namespace VelveMex.GameManagement.Server
         }
         #region Private Method
 
-        private Guid GetPlayerGuid(string username, ServerMatchChannel TorneoMatch)
+        private Guid GetPlayerGuid(string username, ServerMatchChannel TorneoChannel)
         {
 
-            Guid Player = TorneoMatch.GetPlayerId(username);
+            Guid Player = TorneoChannel.GetPlayerId(username);
             return Player;
 
         }
@@ -861,41 +861,41 @@ namespace VelveMex.GameManagement.Server
         private void StartTurno(int torneoID, int turnoID)
         {
             ServerMatch match;
-            ServerMatchChannel TorneoMatch = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
+            ServerMatchChannel TorneoChannel = (ServerMatchChannel)matchChannels.GetMatchChannelById(matchChannels.GetMatchChannelId("Torneo"));
             Torneo torneo = Torneo.GetItem(torneoID);
             TorneoClassifica Classifica = TorneoClassifica.GetItem(torneoID);
 
             // The current round is taken as the last entry of the standings' round list.
             Turno TurnoCorrente = Classifica.Turni[Classifica.Turni.Count - 1];
 
-            MatchSetType MatchType = MatchSetType.DueSet;
+            MatchSetType matchSetType = MatchSetType.DueSet;
 
             // The NMT lookup result is cast directly to MatchSetType, replacing the DueSet
             // default.
             int MatchTypeNMT = Torneo.GetNMTByID(torneo.NMT);
-            MatchType = (MatchSetType)MatchTypeNMT;
+            matchSetType = (MatchSetType)MatchTypeNMT;
             Guid matchguid=Guid.Empty;
             for (int i = 0; i < TurnoCorrente.Sfide.Count; i++)
             {
                 int tavoloNumero = TurnoCorrente.Sfide[i].TavoloNumero;
 
 
-                matchguid = TorneoMatch.CreateMatch("Tavolo N° " + tavoloNumero,
-                    Types.MatchType.FourPlayer,
-                    MatchType,
+                matchguid = TorneoChannel.CreateMatch("Tavolo N° " + tavoloNumero,
+                    MatchType.FourPlayer,
+                    matchSetType,
                     true,
                     torneo.TorneoID,
                     TurnoCorrente.Sfide[i].SfidaID,
 								torneo.DurataTurno);
 
-                match = (ServerMatch)TorneoMatch.GetMatchById(matchguid);
+                match = (ServerMatch)TorneoChannel.GetMatchById(matchguid);
 
 							 Collection<Coppia> coppie = Coppia.GetCoppiaCognomiClass(torneoID, TurnoCorrente.Sfide[i].Coppia1Numero);
-                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameI, TorneoMatch), OnTablePosition.Nord);
-                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameII, TorneoMatch), OnTablePosition.Sud);
+                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameI, TorneoChannel), OnTablePosition.Nord);
+                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameII, TorneoChannel), OnTablePosition.Sud);
 							coppie = Coppia.GetCoppiaCognomiClass(torneoID, TurnoCorrente.Sfide[i].Coppia2Numero);
-                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameI, TorneoMatch), OnTablePosition.Est);
-                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameII, TorneoMatch), OnTablePosition.Ovest);
+                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameI, TorneoChannel), OnTablePosition.Est);
+                MatchCalls(matchguid, GetPlayerGuid(coppie[0].UsernameII, TorneoChannel), OnTablePosition.Ovest);
                 TurnoCorrente.Sfide[i].Stato = Sfida.SfidaStato.InSfida;
                 TurnoCorrente.Sfide[i].Update();
             }

@@ -172,9 +172,9 @@ namespace VelveMex.GameManagement.Server
 			Guid id = Guid.Empty;
 			string targetUsername = string.Empty;
 			IMessage responseMessage;
-			int eventCode = commandMessage.Code;
+			int code = commandMessage.Code;
 
-			switch( eventCode )
+			switch( code )
 			{
 				case (int)GameProtocolMessageCodes.ReadProfile:
 					GameProtocolMessageInterpreter.ParseCommandMessageReadProfile( commandMessage, out id );
@@ -191,8 +191,8 @@ namespace VelveMex.GameManagement.Server
 			Guid senderID = Guid.Empty;
 			string senderName = string.Empty;
 			ChatMessageEventArgs chatMessageArgs;
-			int eventCode = documentMessage.Code;
-			switch( eventCode )
+			int code = documentMessage.Code;
+			switch( code )
 			{
 				case (int)GameProtocolMessageCodes.ChatMessage:
 					senderID = this.PlayerId;
