@@ -415,9 +415,7 @@ namespace VelveMex.GameManagement.Client
 		{
 			MatchEventArgs mea = null;
 			Guid matchId = Guid.Empty;
-			string from = string.Empty;
 			Guid playerId = Guid.Empty;
-			string username = string.Empty;
 			int position = 0;
       
 			int messageCode = eventMessage.Code;

@@ -2458,14 +2458,11 @@ namespace VelveMex.GameManagement.Server
 		{
 			int vp1 = 0;
 			int vp2 = 0;
-			int dp = System.Math.Abs(nordSudScoreTable.GrandTotal-estOvestScoreTable.GrandTotal);
 
 			//aggiorno il punteggio delle sfide
 			BurracowebTorneoObjects.Sfida s;
 			s = BurracowebTorneoObjects.Sfida.GetItem(this.sfidaID);
 			BurracowebTorneoObjects.Coppia c = BurracowebTorneoObjects.Coppia.GetCoppiaCognomiClass(this.torneoID ,s.Coppia1Numero)[0];
-			int nsScore = this.nordSudScoreTable.GrandTotal;
-			int eoScore = this.estOvestScoreTable.GrandTotal;
 			string nord = this.leavedUsernames[1].ToLower(), sud = this.leavedUsernames[3].ToLower();
 			if (c.UsernameI.ToLower() == nord || c.UsernameI.ToLower() == sud || c.UsernameII.ToLower() == nord || c.UsernameII.ToLower() == sud)
 			{

@@ -279,7 +279,6 @@ namespace VelveMex.GameManagement.Server
 		protected override void ProcessCommandMessage(IMessage commandMessage)
 		{
 			// process command message
-			String messageBody = String.Empty;
 			Guid playerId = Guid.Empty;
 
 			int code = commandMessage.Code;
@@ -354,8 +353,6 @@ namespace VelveMex.GameManagement.Server
 		protected override void ProcessDocumentMessage(IMessage documentMessage)
 		{
 			// process document message
-            Guid matchId = Guid.Empty;
-            string messageBody = String.Empty;
 
             int code = documentMessage.Code;
 
@@ -627,8 +624,6 @@ namespace VelveMex.GameManagement.Server
             try
             {
                 turnoElapsedTime++;
-
-                int sec = Math.Abs(durataTurno - turnoElapsedTime);
 
                 // The test is >=, so a duration of zero or less closes the round on the first
                 // tick.

@@ -509,8 +509,6 @@ namespace VelveMex.GameManagement.Server
 
         protected void ProcessCommandMessage(IMessage commandMessage)
         {
-            Guid senderId = Guid.Empty;
-            string username = string.Empty;
             IMessage responseMessage = null;
 
             int messageCode = commandMessage.Code;
@@ -673,8 +671,6 @@ namespace VelveMex.GameManagement.Server
 
         protected void ProcessDocumentMessage(IMessage documentMessage)
         {
-            Guid senderId = Guid.Empty;
-            string username = string.Empty;
             int messageCode = documentMessage.Code;
 
             switch (messageCode)

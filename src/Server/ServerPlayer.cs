@@ -170,7 +170,6 @@ namespace VelveMex.GameManagement.Server
 		protected override void ProcessCommandMessage( IMessage commandMessage )
 		{
 			Guid id = Guid.Empty;
-			string targetUsername = string.Empty;
 			IMessage responseMessage;
 			int code = commandMessage.Code;
 
