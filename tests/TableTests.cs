@@ -81,7 +81,7 @@ namespace VelveMex.GameManagement.Tests
 				Assert.Equal(0, closer.CardsInHandScore);
 				Assert.Equal(0, other.PozzettoPenalty);
 				Assert.Equal(Points(second.Hand), other.CardsInHandScore);
-				grand[NordSud(first) ? 0 : 1] += laid + 100;
+				grand[NordSud(first) ? 0 : 1] += laid + ScoreTable.CLOSURE_BONUS;
 				grand[NordSud(first) ? 1 : 0] += otherLaid - Points(second.Hand);
 				Assert.Equal(grand[0], scores[0].GrandTotal);
 				Assert.Equal(grand[1], scores[1].GrandTotal);
